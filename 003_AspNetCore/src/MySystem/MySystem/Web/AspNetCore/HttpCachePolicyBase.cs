@@ -1,0 +1,5 @@
+namespace MySystem.Web;
+
+public class HttpCachePolicyBase
+{
+}

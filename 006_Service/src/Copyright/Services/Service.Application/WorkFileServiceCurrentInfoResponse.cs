@@ -1,0 +1,9 @@
+namespace MiveNia
+{
+    public class WorkFileServiceCurrentInfoResponse
+    {
+        public string name;
+        public string version;
+        public string status;
+    }
+}

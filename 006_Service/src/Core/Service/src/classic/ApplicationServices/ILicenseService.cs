@@ -1,0 +1,9 @@
+namespace Service
+{
+	interface ILicenseService
+	{
+		bool IsFeatureLicensed(LicenseFeature feature);
+		bool IsSharepointLicense();
+		bool VerifyLicenseIsValid(bool useDeepCheck = false);
+	}
+}

@@ -1,0 +1,11 @@
+using ServiceHost.HttpHandlers.MiveNia;
+
+namespace Service
+{
+	interface IOfficeConversionServiceInfo
+	{
+		void RefreshStatus();
+		void GetStatus(PccisInstanceInfoInternal instanceInfo);
+		string GetActiveRenderer();
+	}
+}

@@ -1,0 +1,4 @@
+public class DocumentConversionContext
+{
+    public string contextId { get; set; }
+}

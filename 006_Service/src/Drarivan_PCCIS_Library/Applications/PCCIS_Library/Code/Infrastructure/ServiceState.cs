@@ -1,0 +1,10 @@
+using NLog;
+using System.Runtime.CompilerServices;
+
+namespace Service.Domain
+{
+    internal class ServiceState : IServiceState
+    {
+        public bool ServiceIsUnhealthy { get; set; }
+    }
+}

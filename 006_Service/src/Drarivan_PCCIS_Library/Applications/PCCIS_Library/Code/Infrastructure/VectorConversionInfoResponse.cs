@@ -1,0 +1,12 @@
+namespace Service.Domain
+{
+    public class VectorConversionInfoResponseData
+    {
+        public string vcsVersion;
+    }
+
+    public class VectorConversionInfoResponse
+    {
+        public VectorConversionInfoResponseData data;
+    }
+}

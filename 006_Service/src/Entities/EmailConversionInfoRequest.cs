@@ -1,0 +1,12 @@
+namespace MiveNia
+{
+    public class EmailConversionInfoRequestData
+    {
+        public string pccisVersion;
+    }
+
+    public class EmailConversionInfoRequest
+    {
+        public EmailConversionInfoRequestData data { get; set; }
+    }
+}

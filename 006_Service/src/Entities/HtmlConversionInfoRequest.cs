@@ -1,0 +1,12 @@
+namespace MiveNia
+{
+    public class HtmlConversionInfoRequestData
+    {
+        public string pccisVersion;
+    }
+
+    public class HtmlConversionInfoRequest
+    {
+        public HtmlConversionInfoRequestData data { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace MiveNia
+{
+    public class OfficeConversionInfoRequestData
+    {
+        public string pccisVersion;
+    }
+
+    public class OfficeConversionInfoRequest
+    {
+        public OfficeConversionInfoRequestData data { get; set; }
+    }
+}

@@ -1,0 +1,19 @@
+using MySystem.Web;
+using NLog;
+using Service.Domain;
+using Service.DomainRepository;
+using Ninject.Parameters;
+using CommonCode;
+
+namespace Service.Code.HttpHandlers
+{
+	public class ViewNotificationParameters
+	{
+		public ViewNotificationParameters()
+		{
+		}
+
+		public string viewer { get; set; }
+			
+	}
+}

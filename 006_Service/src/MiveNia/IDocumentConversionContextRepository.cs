@@ -1,0 +1,6 @@
+interface IDocumentConversionContextRepository
+{
+    void WriteContext(MiveNia.Document document, DocumentConversionContext searchConversionContext);
+
+    DocumentConversionContext GetContext(MiveNia.Document document);
+}

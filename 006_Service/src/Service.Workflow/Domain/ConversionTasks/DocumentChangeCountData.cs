@@ -1,0 +1,7 @@
+namespace Service.Domain.ConversionTasks
+{
+    class DocumentChangeCountData
+    {
+        public int ChangeCount { get; set; }
+    }
+}

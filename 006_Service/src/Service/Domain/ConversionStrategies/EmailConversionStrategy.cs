@@ -1,0 +1,56 @@
+using NLog;
+using Service.Domain.ConversionTasks;
+using Service.Domain.MiveNia;
+using Service.HttpHandlers.MiveNia;
+
+using Service.Infrastructure;
+
+namespace Service.Domain.ConversionStrategies
+{
+    internal class EmailConversionStrategy : IConversionStrategy
+    {
+        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+
+        private readonly IViewingWorkflowManager viewingWorkflowManager;
+        private readonly IServiceLocator serviceLocator;
+        private readonly IDocumentFileRepository documentFileRepository;
+        private readonly IApplicationConfig applicationConfig;
+
+        public EmailConversionStrategy(IViewingWorkflowManager viewingWorkflowManager, IServiceLocator serviceLocator, IDocumentFileRepository documentFileRepository, IApplicationConfig applicationConfig)
+        {
+            this.viewingWorkflowManager = viewingWorkflowManager;
+            this.serviceLocator = serviceLocator;
+            this.documentFileRepository = documentFileRepository;
+            this.applicationConfig = applicationConfig;
+        }
+
+        public void Start(ViewingSession viewingSession, string sessionDistinguisher, string conversionGroupName, ConversionOptions options)
+        {
+            logger.Info($"Starting email conversion strategy of {options.SourceExtension} to {options.TargetExtension}");
+
+            EmailConversionTask emailConversionTask = new EmailConversionTask(viewingWorkflowManager, serviceLocator, documentFileRepository, applicationConfig);
+            IntermediatePageCountRequestTask pageCountRequestTask = new IntermediatePageCountRequestTask(viewingWorkflowManager, serviceLocator.PccEmailConversionService, documentFileRepository, applicationConfig);
+            PdfcsIntermediateEmailConversionTask pdfcsIntermediateConversionTask = new PdfcsIntermediateEmailConversionTask(viewingWorkflowManager, serviceLocator, documentFileRepository, applicationConfig);
+
+            emailConversionTask.Subscribe(pageCountRequestTask);
+            pageCountRequestTask.Subscribe(pdfcsIntermediateConversionTask);
+
+            ConversionOptions emailOptions = new ConversionOptions(options) { IntermediateExtension = options.TargetExtension, TargetExtension = "pdf" };
+            ConversionOptions finalOptions = new ConversionOptions(options) { IntermediateExtension = options.TargetExtension, SourceExtension = "pdf" };
+
+            if (viewingSession.HasWatermarks && ContentType.IsRaster(options.TargetExtension))
+            {
+                ConversionOptions rasterOptions = new ConversionOptions(options) { SourceExtension = "png", TargetExtension = "png" };
+                finalOptions.MustCopyToGroupState = false;      //if rendered to raster (watermarked), do not copy to group state
+
+                RcsIntermediateConversionTask rcsIntermediateConversionTask = new RcsIntermediateConversionTask(viewingWorkflowManager, serviceLocator, documentFileRepository, applicationConfig);
+                pdfcsIntermediateConversionTask.Subscribe(rcsIntermediateConversionTask);
+                rcsIntermediateConversionTask.Start(viewingSession, sessionDistinguisher, conversionGroupName, rasterOptions);
+            }
+
+            emailConversionTask.Start(viewingSession, sessionDistinguisher, conversionGroupName, emailOptions);
+            pageCountRequestTask.Start(viewingSession, sessionDistinguisher, conversionGroupName, finalOptions);
+            pdfcsIntermediateConversionTask.Start(viewingSession, sessionDistinguisher, conversionGroupName, finalOptions);
+        }
+    }
+}

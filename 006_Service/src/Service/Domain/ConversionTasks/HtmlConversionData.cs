@@ -1,0 +1,7 @@
+namespace Service.Domain.ConversionTasks
+{
+    public class HtmlConversionData
+    {
+        public string intermediatePdfPath;
+    }
+}

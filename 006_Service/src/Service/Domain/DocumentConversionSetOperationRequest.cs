@@ -1,0 +1,7 @@
+namespace Service.Domain
+{
+    public class DocumentConversionSetOperationRequest
+    {
+        public DocumentConversionOperation data { get; set; }
+    }
+}

@@ -1,0 +1,54 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+
+namespace Service.Infrastructure
+{
+    static class RequestUtil
+    {
+        public static BindIPEndPoint OnlyAllowIPv4Connections = (ServicePoint ServicePoint, IPEndPoint remoteEndPoint, int retryCount) =>
+        {
+            if (remoteEndPoint.AddressFamily == AddressFamily.InterNetwork) // ip v4
+                return new IPEndPoint(IPAddress.Any, 0);
+
+            throw new InvalidOperationException("Rejecting non-IPv4 connection attempt by the .NET framework");
+        };
+
+        private static HttpClient InternalHttpClient { get; set; }
+
+        public static HttpClient GetInternalHttpClient()
+        {
+            return InternalHttpClient ??= CreateInternalHttpClient();
+        }
+
+        private static HttpClient CreateInternalHttpClient()
+        {
+            return new HttpClient(new SocketsHttpHandler()
+            {
+                PooledConnectionLifetime = TimeSpan.FromMinutes(30),
+                Expect100ContinueTimeout = TimeSpan.Zero,
+                UseProxy = false,
+                MaxConnectionsPerServer = Environment.ProcessorCount * 64,
+                ConnectCallback = static async (context, cancellationToken) =>
+                {
+                    var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
+                    // force use of IPv4 due to Docker limitations with IPv6
+                    socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+
+                    try
+                    {
+                        await socket.ConnectAsync(context.DnsEndPoint, cancellationToken)
+                            .ConfigureAwait(false);
+                        return new NetworkStream(socket, ownsSocket: true);
+                    }
+                    catch
+                    {
+                        socket.Dispose();
+                        throw;
+                    }
+                }
+            });
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+
+namespace ServiceHost.HttpHandlers.MiveNia
+{
+	public class PageText
+	{
+		public int number { get; set; }
+		public string text { get; set; }
+		public double width { get; set; }
+		public double height { get; set; }
+
+		public List<List<double>> rectangles { get; set; }
+	}
+
+	public class PageTextError : PageText
+	{
+		public int errorCode { get; set; }
+		public string errorDescription { get; set; }
+	}
+}

@@ -1,0 +1,12 @@
+using MiveNia;
+
+namespace ServiceHost.HttpHandlers
+{
+    class HttpDocumentFileOriginal : HttpDocumentFileOrgRev
+    {
+        public HttpDocumentFileOriginal()
+            : base(ComparisonSourceDocumentType.Original)
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace MiveNia
+{
+    public class DocumentAttributes
+    {
+        public int PageCount { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace MsOfficeConverter
+{
+    interface IPrinter
+    {
+        IDictionary<string, string> ReadPrinterInfoFromRegistry();
+    }
+}

@@ -1,0 +1,10 @@
+using System.Runtime.Serialization;
+
+namespace MsOfficeConverter.Data
+{
+    [DataContract]
+    public class SaveAsResponse : OfficeResponse
+    {
+
+    }
+}
