@@ -1,0 +1,2 @@
+using Xunit;
+public class T { [Fact] public void A() { Assert.True(true); } }
