@@ -41,7 +41,7 @@ namespace OpenMcdf
 
         internal Stream Stream { get; }
 
-        public byte[] GetData()
+        internal byte[] GetData()
         {
             using var memory = new MemoryStream();
             Stream.CopyTo(memory);
