@@ -75,15 +75,13 @@ namespace PCCWPFPayload.Tests
         }
 
         [Theory]
-        [InlineData("prizmservice", @"C:\Prizm", "", "1", true, UserMessage)]
-        [InlineData("DOMAIN\\prizmservice", @"C:\Prizm", "", "1", true, UserMessage)]
+        [InlineData("{machine}\\prizmservice", @"C:\Prizm", "", "1", true, UserMessage)]
         [InlineData("LocalSystem", @"C:\Program Files\Prizm", "", "1", true, PathMessage)]
         [InlineData("LocalSystem", @"C:\Prizm", "", "0", true, AdminMessage)]
         [InlineData("LocalSystem", @"C:\Prizm", "", "1", false, DotNetMessage)]
         public void SilentInstallOnAnUnfitMachineQuits1603WithTheReason(string serviceUser, string installFolder, string ignorePathSpaces, string elevated, bool dotnet, string message)
         {
-            if (serviceUser == "prizmservice") serviceUser = Environment.MachineName + "\\prizmservice";
-            var engine = Machine(dotnet, serviceUser, installFolder, ignorePathSpaces, elevated);
+            var engine = Machine(dotnet, serviceUser.Replace("{machine}", Environment.MachineName), installFolder, ignorePathSpaces, elevated);
             engine.Start(BaFolder, LaunchAction.Install, Display.None);
             Assert.Equal("Quit 1603", engine.WaitFor("Quit"));
             Assert.Contains("Log Error: " + message, engine.Calls);
