@@ -9,12 +9,10 @@ using System.Collections.Generic;
 using System.Linq;
 using CommonCode;
 using Service.Infrastructure;
-using SysIOTools;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Security.Cryptography;
 using Ninject;
-using Service.Infrastructure.PccServiceConnectors;
 using System.Globalization;
 
 namespace Service.Domain

@@ -23,7 +23,6 @@ using MiveNia;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
-using ServiceHost.Logging;
 
 #region GroupStateRepository
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using CommonCode.Product.ComponentModel.Configuration;
 using Ninject;
 
 namespace Service.Infrastructure

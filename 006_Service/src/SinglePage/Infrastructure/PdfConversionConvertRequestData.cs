@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Drarivan.PrintSdk.Pcc.Types;
 
 namespace MiveNia
 {

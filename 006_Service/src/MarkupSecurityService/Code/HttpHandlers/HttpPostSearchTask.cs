@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using MySystem.Web;
 using Service.Domain;
 using NLog;
-using Service.DomainRepository;
 using Ninject.Parameters;
 using MiveNia;
 using Newtonsoft.Json;
@@ -12,7 +11,6 @@ using ServiceHost.HttpHandlers.MiveNia;
 using System.IO;
 using System.Text;
 using CommonCode;
-using ServiceHost.Utils;
 using Newtonsoft.Json.Linq;
 
  

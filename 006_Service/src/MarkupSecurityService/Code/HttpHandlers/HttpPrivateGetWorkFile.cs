@@ -2,7 +2,6 @@ using MySystem.Web;
 using System;
 using NLog;
 using Service.Domain;
-using Service.DomainRepository;
 using System.Text.RegularExpressions;
 using Ninject.Parameters;
 using Newtonsoft.Json;
@@ -11,8 +10,6 @@ using ServiceHost.HttpHandlers.MiveNia;
 using System.Text;
 using System.IO;
 using CommonCode;
-using ServiceHost.Utils;
-using Service.NetworkAdaptor;
 
 public class PrivateGetWorkFilePropertiesData
 {

@@ -1,7 +1,6 @@
 using MySystem.Web;
 using NLog;
 using Service.Domain;
-using Service.DomainRepository;
 using Ninject.Parameters;
 using CommonCode;
 

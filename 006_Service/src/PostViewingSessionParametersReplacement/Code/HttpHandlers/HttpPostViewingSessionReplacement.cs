@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using MySystem.Web;
 using Service.Domain;
-using Service.DomainRepository;
 using NLog;
 using Ninject.Parameters;
 using ServiceHost.HttpHandlers.MiveNia;

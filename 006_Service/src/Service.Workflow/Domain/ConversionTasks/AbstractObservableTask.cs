@@ -1,5 +1,4 @@
 using System;
-using Service.Providers;
 
 namespace Service.Domain.ConversionTasks
 {

@@ -3,10 +3,6 @@ using System.Threading.Tasks;
 using CommonCode;
 using NLog;
 using Ninject;
-using PccHttpHandlerInterface;
-using Service.Api.V1;
-using Service.Domain.ReferenceTracking;
-using Service.Infrastructure.PccHandler;
 using ServiceHost.HttpHandlers.MiveNia;
 using MiveNia;
 

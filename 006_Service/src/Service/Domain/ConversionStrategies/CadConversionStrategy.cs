@@ -1,7 +1,7 @@
 using NLog;
 using Service.Domain.ConversionTasks;
-using Service.Domain.MiveNia;
-using Service.HttpHandlers.MiveNia;
+using MiveNia;
+using ServiceHost.HttpHandlers.MiveNia;
 
 using Service.Infrastructure;
 

@@ -4,10 +4,10 @@ using NLog;
 using Newtonsoft.Json;
 using CommonCode;
 using Ninject;
-using Service.Domain.MiveNia;
-using Service.HttpHandlers.MiveNia;
+using MiveNia;
+using ServiceHost.HttpHandlers.MiveNia;
 using Service.Infrastructure;
-using IStatisticsTimer = Service.HttpHandlers.MiveNia.IStatisticsTimer;
+using IStatisticsTimer = global::IStatisticsTimer;
 
 namespace Service.Domain.ConversionTasks
 {

@@ -1,4 +1,3 @@
-using CommonCode.Product.ComponentModel.Configuration;
 using Newtonsoft.Json;
 using NLog;
 using MiveNia;

@@ -10,7 +10,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using PccViewerConfiguration;
 using Service.Infrastructure;
 
 namespace MiveNia

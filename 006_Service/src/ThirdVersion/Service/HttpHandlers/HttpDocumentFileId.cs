@@ -7,7 +7,6 @@ using CommonCode;
 using MySystem.Web;
 using MiveNia;
 using ServiceHost.HttpHandlers.MiveNia;
-using ServiceHost.WcfClient;
 using NLog;
 
 namespace ServiceHost.HttpHandlers

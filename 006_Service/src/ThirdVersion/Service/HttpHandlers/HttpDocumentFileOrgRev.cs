@@ -9,7 +9,6 @@ using CommonCode;
 using MySystem.Web;
 using MiveNia;
 using ServiceHost.HttpHandlers.MiveNia;
-using ServiceHost.WcfClient;
 using NLog;
 
 namespace ServiceHost.HttpHandlers

@@ -19,7 +19,6 @@ using Ninject;
 using Ninject.Parameters;
 
 using MiveNia;
-using MiveNia.HttpHandlers;
 
 using ServiceHost.HttpHandlers.MiveNia;
 

@@ -17,7 +17,6 @@ using Newtonsoft.Json;
 using Ninject;
 using Ninject.Parameters;
 
-using MiveNia.HttpHandlers;
 
 using Service.Domain;
 using Service.Infrastructure;

@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using Ninject.Parameters;
 
 using MiveNia;
-using MiveNia.HttpHandlers;
 
 using ServiceHost.HttpHandlers.MiveNia;
 

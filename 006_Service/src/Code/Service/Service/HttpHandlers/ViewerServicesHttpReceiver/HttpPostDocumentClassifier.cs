@@ -10,7 +10,6 @@ using Service.Domain;
 using ServiceHost.HttpHandlers.MiveNia;
 using CommonCode;
 using System.Text;
-using FileAccessObject;
 using ServiceHost.HttpHandlers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,7 +1,6 @@
 using MiveNia;
 using CommonCode;
 using NLog;
-using CommonCode.Exceptions;
 using System.Security.Cryptography;
 
 namespace Service.Domain
