@@ -11,12 +11,6 @@ using System.IO.Compression;
 using System.Linq.Expressions;
 using System.Security.Cryptography;
 using Ninject;
-using MySystem.Drawing;
-using MySystem;
-using MySystem.Collections.Specialized;
-using static MySystem.StringUtil;
-using MySystem.DataConversion;
-using MySystem.Net;
 using MySystem.Web;
 using ServiceHost.HttpHandlers.MiveNia;
 using MiveNia;
@@ -46,7 +40,7 @@ interface IGroupStateRepository
 
 	void WriteCachedResultFile(Page page, string name, Stream inputFile);
 
-	Stream OpenCachedResultFile(Page page, string name, int timeoutMilliseconds, Action checkForCancel);
+	Stream OpenCachedResultFile(Page page, string name, int timeoutInMillisecondsIfAnotherThreadSignaledAnExecutionForTheSameDataPendingCache = 0, Action throwIfNotAvailable = null);
 
 	bool CachedResultFileIsAvailable(Page page, string name);
 
@@ -60,7 +54,7 @@ interface IGroupStateRepository
 
 	void WriteStringAlways(Document document, string name, string value);
 
-	string ReadString(Document document, string name, int timeoutMilliseconds, Action checkForCancel);
+	string ReadString(Document document, string name, int timeoutInMillisecondsIfAnotherThreadSignaledAnExecutionForTheSameDataPendingCache = 0, Action throwIfNotAvailable = null);
 
 	bool StringIsAvailable(Document document, string name);
 
@@ -68,7 +62,7 @@ interface IGroupStateRepository
 
 	void WriteStringIfNull(Page page, string name, string value);
 
-	string ReadString(Page page, string name, int timeoutMilliseconds, Action checkForCancel);
+	string ReadString(Page page, string name, int timeoutInMillisecondsIfAnotherThreadSignaledAnExecutionForTheSameDataPendingCache = 0, Action throwIfNotAvailable = null);
 
 	bool StringIsAvailable(Page page, string name);
 
@@ -76,7 +70,7 @@ interface IGroupStateRepository
 
 	void WriteStringAlways(string name, string value);
 
-	string ReadString(string name, int timeoutMilliseconds, Action checkForCancel);
+	string ReadString(string name, int timeoutInMillisecondsIfAnotherThreadSignaledAnExecutionForTheSameDataPendingCache = 0, Action throwIfNotAvailable = null);
 
 	bool StringIsAvailable(string name);
 
@@ -677,8 +671,8 @@ namespace MiveNia
 		TextSearchContextResponse CreateSearchContext(string workFileId, ViewingSessionProperties sessionProperties, long timeout);
 		CachedHttpResponse CreateSearchTask(string requestBody, string affinityToken, long timeout);
 		CachedHttpResponse CreatePiiDetector(string requestBody, string affinityToken, long timeout);
-		string GetText(string contextId, string pageRange, long timeout);
-		TextSearchContextResponse GetSearchContext(string contextId, long timeout);
+		string GetText(string contextId, string pageRange, long timeoutAlarm);
+		TextSearchContextResponse GetSearchContext(string contextId, long timeoutAlarm);
 	}
 }
 

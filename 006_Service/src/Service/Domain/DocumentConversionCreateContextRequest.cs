@@ -60,7 +60,7 @@ namespace Service.Domain
 
         public int? changeIndex { get; set; }
 
-        public object content { get; set; }
+        public dynamic content { get; set; }
 
         public int? statusCode { get; set; }
 

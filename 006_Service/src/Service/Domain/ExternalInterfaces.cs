@@ -6,8 +6,6 @@ using Service.Domain;
 using Service.Domain.ConversionStrategies;
 using Service.Domain.ConversionTasks;
 using Service.Infrastructure;
-using MySystem.Collections.Specialized;
-using MySystem.DataConversion;
 using MySystem.Web;
 
 #region Domain

@@ -100,7 +100,7 @@ class ViewingWorkflowManager : IViewingWorkflowManager
 	{
 		var creationProperties = viewingSession.GetCreationProperties ();
 		var document = viewingSession.GetDocument ();
-		if (viewerType == ViewerType.Html5Canvas)
+		if (viewerType == ViewerType.Html5)
 		{
 			string preferredSvgType;
 			if (CheckUserAgentForSvgSupport (userAgent, out preferredSvgType) && CheckDocumentForSvgSupport(document, creationProperties, requestedContentType)) 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using CommonCode;
-using MySystem;
 using Newtonsoft.Json;
 using Ninject;
 using NLog;

@@ -24,30 +24,10 @@ namespace Service.Infrastructure
 
         private static HttpClient CreateInternalHttpClient()
         {
-            return new HttpClient(new SocketsHttpHandler()
+            return new HttpClient(new HttpClientHandler()
             {
-                PooledConnectionLifetime = TimeSpan.FromMinutes(30),
-                Expect100ContinueTimeout = TimeSpan.Zero,
                 UseProxy = false,
                 MaxConnectionsPerServer = Environment.ProcessorCount * 64,
-                ConnectCallback = static async (context, cancellationToken) =>
-                {
-                    var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
-                    // force use of IPv4 due to Docker limitations with IPv6
-                    socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-
-                    try
-                    {
-                        await socket.ConnectAsync(context.DnsEndPoint, cancellationToken)
-                            .ConfigureAwait(false);
-                        return new NetworkStream(socket, ownsSocket: true);
-                    }
-                    catch
-                    {
-                        socket.Dispose();
-                        throw;
-                    }
-                }
             });
         }
     }

@@ -1,4 +1,3 @@
-using MySystem;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -9,8 +9,6 @@ using ServiceHost.HttpHandlers.MiveNia;
 using Service.Domain;
 using Service.Infrastructure;
 using static System.FormattableString;
-using MySystem;
-using static MySystem.StringUtil;
 using MiveNia;
 using MySystem.Web;
 

@@ -60,7 +60,7 @@ namespace Service.Domain.ConversionTasks
                         {
                             const string endUserMessage = "Document requires a password";
                             const HttpStatusCodeExtension httpStatusCode = HttpStatusCodeExtension.RequiresPassword;
-                            const EndUserException drarivanErrorNumber = EndUserException.DocumentRequiresAPassword;
+                            int drarivanErrorNumber = EndUserException.DocumentRequiresAPassword;
                             var terminateMessage = new DocumentAbortedNotificationParameters
                             {
                                 endUserMessage = endUserMessage,

@@ -99,7 +99,7 @@ namespace Service.Domain.ConversionTasks
                                 {
                                     const string endUserMessage = "Document requires a password";
                                     const HttpStatusCodeExtension httpStatusCode = HttpStatusCodeExtension.RequiresPassword;
-                                    const EndUserException drarivanErrorNumber = EndUserException.DocumentRequiresAPassword;
+                                    int drarivanErrorNumber = EndUserException.DocumentRequiresAPassword;
                                     DocumentAbortedNotificationParameters terminateMessage = new DocumentAbortedNotificationParameters
                                     {
                                         endUserMessage = endUserMessage,

@@ -7,7 +7,6 @@ using Ninject;
 using MiveNia;
 using ServiceHost.HttpHandlers.MiveNia;
 using Service.Infrastructure;
-using IStatisticsTimer = global::IStatisticsTimer;
 
 namespace Service.Domain.ConversionTasks
 {

@@ -176,5 +176,40 @@ namespace MiveNia
             throw new NotSupportedException();
         }
 
+        // Office documents are converted by the document conversion service (OfficeConversionStrategy); OCS only reports its status.
+        public string RequestSinglePage(LocalContentsReference sourceDocumentContents, Page page, Service.Domain.ViewingSession viewingSession, string requestedFileType, string requestedContentType, int? pageNumber, long maxTimeAlarm)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string RequestAlternatePage(LocalContentsReference sourceDocumentContents, Page page, Service.Domain.ViewingSession viewingSession, string requestedFileType, string requestedContentType, int? pageNumber, long maxTimeAlarm)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string RequestDocumentAttributes(string sourceDocumentFileName, long maxTimeAlarm)
+        {
+            throw new NotSupportedException();
+        }
+
+        public string RequestDocumentInfo(string sourceDocumentFileName, string sourceDocumentFileExtension, long maxTimeAlarm)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool CanSupportDocumentType(string extension)
+        {
+            return false;
+        }
+
+        public bool DeleteCachedFiles(Document document)
+        {
+            string documentFolder = Path.Combine(tempFolder, document.DocumentID);
+            if (Directory.Exists(documentFolder))
+            {
+                Directory.Delete(documentFolder, true);
+            }
+            return true;
+        }
     }
 }

@@ -91,7 +91,7 @@ namespace ServiceHost.HttpHandlers.MiveNia
 
 					try
 					{
-						BeginTask(logger, LogLevel.Info, "Get attachments", parentTaskId, 0, null, parentGid);
+						logger.BeginTask(LogLevel.Info, "Get attachments", parentTaskId, 0, null, parentGid);
 
 						// Use the attachment container service to request the list of attachment files.
 						var documentFile = documentFileRepository.MakeSourceDocumentAvailable(redirectedDocument, timeout);

@@ -306,5 +306,36 @@ namespace MiveNia
 
 			return true;
 		}
+
+		public string RequestServerStatus()
+		{
+			using (IStatisticsTimer stat = PccHandler.Kernel.Get<IStatisticsTimer>())
+			{
+				stat.Begin("Time|PdfProcessingService|Status");
+				string json = JsonConvert.SerializeObject(new MiveNia.PdfProcessingInfoRequest
+				{
+					data = new MiveNia.PdfProcessingInfoRequestData
+					{
+						pccisVersion = this.GetType().Assembly.GetName().Version.ToString(),
+					}
+				});
+				return IssueRequest_Internal("/info", json, 5000);
+			}
+		}
+
+		public string GetIntermediatePageFileName(Page page, ViewingSessionProperties viewingSessionProperties, string intermediateExtension)
+		{
+			throw new NotSupportedException();
+		}
+
+		public string GetAlternateIntermediatePageFileName(Page page, ViewingSessionProperties viewingSessionProperties, string extension)
+		{
+			throw new NotSupportedException();
+		}
+
+		public void MoveToNextIntermediateFile(Document redirectedDocument, ref int pageNumber, ref Page page, ref string intermediateFileName, ViewingSessionProperties viewingSessionProperties, string extension)
+		{
+			throw new NotSupportedException();
+		}
 	}
 }

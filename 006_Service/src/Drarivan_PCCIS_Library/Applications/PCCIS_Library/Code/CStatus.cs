@@ -1,6 +1,5 @@
 using Service.Infrastructure;
 using CommonCode;
-using MySystem;
 using MiveNia;
 using ServiceHost.HttpHandlers;
 using System;

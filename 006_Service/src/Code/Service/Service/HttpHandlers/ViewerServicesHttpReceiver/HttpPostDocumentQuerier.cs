@@ -1,11 +1,8 @@
 using System;
 using System.Text.RegularExpressions;
 using MySystem.Web;
-using MySystem.IO;
 using NLog;
 using Ninject;
-using MySystem.Drawing;
-using MySystem.Text;
 using Service.Domain;
 using ServiceHost.HttpHandlers.MiveNia;
 using CommonCode;

@@ -1,4 +1,3 @@
-using MySystem;
 using NLog;
 using MiveNia;
 using System;

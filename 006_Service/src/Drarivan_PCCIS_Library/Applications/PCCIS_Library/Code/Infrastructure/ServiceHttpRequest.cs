@@ -1,5 +1,4 @@
 using CommonCode;
-using MySystem;
 using Newtonsoft.Json;
 using NLog;
 using MiveNia;

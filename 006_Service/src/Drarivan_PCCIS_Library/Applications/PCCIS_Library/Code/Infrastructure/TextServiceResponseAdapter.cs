@@ -34,9 +34,9 @@ namespace Service.Domain
             if (responseObject["errorCode"] != null)
             {
                 string errorCodeString = (string)errorCode;
-                if (errorCodeString == Domain.ResourceNotUsableException.ErrorCode)
+                if (errorCodeString == ResourceNotUsableException.ErrorCode)
                 {
-                    throw new Domain.ResourceNotUsableException($"text-service error, errorCode = '{errorCodeString}'");
+                    throw new ResourceNotUsableException($"text-service error, errorCode = '{errorCodeString}'");
                 }
                 else if (errorCodeString == "InternalError")
                 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using MySystem;
 using Service.Domain;
 using MySystem.Web;
 using Service.Infrastructure;
