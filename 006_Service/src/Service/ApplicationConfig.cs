@@ -32,8 +32,9 @@ namespace MiveNia
 			}
 		}
 
-		string groupStateFolder = "Data/GroupState", sourceDocumentFolder = "Data/SourceDocuments", userDocumentFolder = "Data/UserDocuments",
-			workingTempFolder = "Data/Temp", conversionServiceTempFolder = "Data/ConversionTemp";
+		string groupStateFolder = Path.Combine(AppPath, "Data/GroupState"), sourceDocumentFolder = Path.Combine(AppPath, "Data/SourceDocuments"),
+			userDocumentFolder = Path.Combine(AppPath, "Data/UserDocuments"), workingTempFolder = Path.Combine(AppPath, "Data/Temp"),
+			conversionServiceTempFolder = Path.Combine(AppPath, "Data/ConversionTemp");
 
 		public string GroupStateFolder { get { return groupStateFolder; } set { groupStateFolder = Path.Combine(AppPath, value); } }
 		public string SourceDocumentFolder { get { return sourceDocumentFolder; } set { sourceDocumentFolder = Path.Combine(AppPath, value); } }
