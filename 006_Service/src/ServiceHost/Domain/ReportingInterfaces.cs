@@ -8,11 +8,7 @@ using MiveNia;
 using ServiceHost.HttpHandlers.MiveNia;
 using Service.Domain;
 using Service.Infrastructure;
-using ServiceHost.Domain;
 using static System.FormattableString;
-using MySystem;
-using ServiceHost.Logging;
-using static MySystem.StringUtil;
 using MiveNia;
 using MySystem.Web;
 

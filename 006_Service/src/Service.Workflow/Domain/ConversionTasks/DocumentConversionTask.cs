@@ -3,10 +3,6 @@ using System.Threading.Tasks;
 using CommonCode;
 using NLog;
 using Ninject;
-using PccHttpHandlerInterface;
-using Service.Api.V1;
-using Service.Domain.ReferenceTracking;
-using Service.Infrastructure.PccHandler;
 using ServiceHost.HttpHandlers.MiveNia;
 using MiveNia;
 
@@ -103,7 +99,7 @@ namespace Service.Domain.ConversionTasks
                                 {
                                     const string endUserMessage = "Document requires a password";
                                     const HttpStatusCodeExtension httpStatusCode = HttpStatusCodeExtension.RequiresPassword;
-                                    const EndUserException drarivanErrorNumber = EndUserException.DocumentRequiresAPassword;
+                                    int drarivanErrorNumber = EndUserException.DocumentRequiresAPassword;
                                     DocumentAbortedNotificationParameters terminateMessage = new DocumentAbortedNotificationParameters
                                     {
                                         endUserMessage = endUserMessage,

@@ -1,16 +1,12 @@
 using System;
 using System.Text.RegularExpressions;
 using MySystem.Web;
-using MySystem.IO;
 using NLog;
 using Ninject;
-using MySystem.Drawing;
-using MySystem.Text;
 using Service.Domain;
 using ServiceHost.HttpHandlers.MiveNia;
 using CommonCode;
 using System.Text;
-using FileAccessObject;
 using ServiceHost.HttpHandlers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
