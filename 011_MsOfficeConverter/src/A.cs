@@ -1,5 +1,5 @@
 namespace A {
-    internal class NamedPipeRequestServer : SC {
+    internal class NamedPipeRequestServer : PipeMessage {
         private readonly MsOfficeConverter.IRequestHandler handler;
         private System.IO.Pipes.NamedPipeServerStream pipe;
         private string pipeName;
@@ -13,14 +13,14 @@ namespace A {
 
         //Waits for a client on a named pipe and sends responses to its requests
         public void Run(string name) {
-            this.QF();
+            this.CloseConnection();
             if (!this.Connect(name)) {
                 throw new System.Exception(MD.B(19953));
             }
 
-            while (this.SH) {
+            while (this.IsConnected) {
                 string request;
-                if (this.TH(out request)) {
+                if (this.ReadMessage(out request)) {
                     string response;
                     try {
                         response = this.handler.Handle(request);
@@ -28,7 +28,7 @@ namespace A {
                         response = ex.Message;
                     }
 
-                    this.UH(response);
+                    this.WriteMessage(response);
                 }
             }
         }
@@ -39,11 +39,11 @@ namespace A {
                 throw new System.ArgumentException(MD.B(20048), MD.B(20093));
             }
 
-            this.QF();
+            this.CloseConnection();
             try {
                 this.pipe = new System.IO.Pipes.NamedPipeServerStream(name, System.IO.Pipes.PipeDirection.InOut, 1, System.IO.Pipes.PipeTransmissionMode.Message);
                 this.Stream = this.pipe;
-                this.VH();
+                this.SetupBuffers();
                 this.pipeName = name;
             } catch (System.Exception) {
                 return false;
@@ -69,7 +69,7 @@ namespace A {
         }
 
         //Closes the named pipe connection and releases the managed resources
-        public override void QF() {
+        public override void CloseConnection() {
             this.Disconnect();
             if (this.pipe != null) {
                 this.pipe.Close();

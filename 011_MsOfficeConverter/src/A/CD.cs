@@ -12,7 +12,7 @@ namespace A {
     using System.Runtime.InteropServices;
     using System.Threading;
 
-    internal class PowerPointConverter : C {
+    internal class PowerPointConverter : OfficeConverterBase {
         private const int RpcCallRejected = -2147418111;
         private const int RpcSystemCallFailed = -2147417856;
         private IPowerPointApplication application;
@@ -42,15 +42,15 @@ namespace A {
             get { return !global::A.A.IsMultiUserMode; }
         }
 
-        protected override IOfficeDocument YE {
+        protected override IOfficeDocument Document {
             get { return this.presentation; }
         }
 
-        protected override int ZE() {
+        protected override int PrepareDocument() {
             return this.presentation.InvalidateSignatures();
         }
 
-        protected override void IF() {
+        protected override void DisableExternalHyperlinks() {
             int disabled = 0, remaining = 0;
             try {
                 using (IPowerPointSlides slides = this.presentation.GetSlides()) {
@@ -69,19 +69,19 @@ namespace A {
             }
         }
 
-        protected override OutputFileFormat JF(string fileName, OfficeFeature feature) {
+        protected override OutputFileFormat ResolveOutputFormat(string fileName, OfficeFeature feature) {
             return OutputFileFormat.Unsupported;
         }
 
-        protected override void KF(string fileName, OutputFileFormat format) {
+        protected override void SaveDocumentAs(string fileName, OutputFileFormat format) {
             throw new NotSupportedException(MD.B(21291));
         }
 
-        protected override WorkbookShapes LF(string fileName, OutputFileFormat format, string outputFolder) {
+        protected override WorkbookShapes ExtractShapes(string fileName, OutputFileFormat format, string outputFolder) {
             throw new NotSupportedException(MD.B(21382));
         }
 
-        protected override void CF() {
+        protected override void CloseOfficeDocument() {
             if (this.presentation == null) {
                 return;
             }
@@ -94,7 +94,7 @@ namespace A {
             }
         }
 
-        protected override int DF() {
+        protected override int CountPages() {
             if (this.Options.PowerPointRenderHiddenSlides) {
                 return GetSlideCount();
             }
@@ -106,12 +106,12 @@ namespace A {
             return this.visibleSlides.Length;
         }
 
-        protected override List<SheetInfo> EF() {
+        protected override List<SheetInfo> ReadSheets() {
             return null;
         }
 
-        protected override void FF(string outputFile, int page, ConvertOptions options) {
-            base.FF(outputFile, page, options);
+        protected override void ExportDocument(string outputFile, int page, ConvertOptions options) {
+            base.ExportDocument(outputFile, page, options);
             if (page != -1) {
                 // map all pages visible in the UI
                 if (!this.Options.PowerPointRenderHiddenSlides) {
@@ -131,15 +131,15 @@ namespace A {
             this.presentation.ExportToPdf(outputFile, page, options);
         }
 
-        protected override CompareResult GF(string originalFile, string revisedFile, string outputFile, string author, string password, bool flag) {
+        protected override CompareResult CompareFiles(string originalFile, string revisedFile, string outputFile, string author, string password, bool flag) {
             throw new NotSupportedException(MD.B(21469));
         }
 
-        protected override DocumentRevisions HF(int start, int count) {
+        protected override DocumentRevisions ReadRevisions(int start, int count) {
             throw new NotSupportedException(MD.B(21576));
         }
 
-        protected override void MF() {
+        protected override void QuitApplication() {
             if (this.application == null) {
                 return;
             }
@@ -151,8 +151,8 @@ namespace A {
             }
         }
 
-        protected override void BF(string fileName, string password, bool readOnly) {
-            base.BF(fileName, password, readOnly);
+        protected override void OpenDocumentCore(string fileName, string password, bool readOnly) {
+            base.OpenDocumentCore(fileName, password, readOnly);
             using (IPowerPointPresentations presentations = this.application.GetPresentations()) {
                 this.Log.Debug(MD.B(21699), readOnly, presentations.Count);
                 this.presentation = presentations.Open(fileName, password, readOnly);
@@ -161,14 +161,14 @@ namespace A {
             }
         }
 
-        protected override void AF() {
+        protected override void StartApplication() {
             if (this.application != null) {
                 return;
             }
 
             Stopwatch stopwatch = Stopwatch.StartNew();
             this.Log.Debug(MD.B(21962));
-            int retries = this.C.RetryCount;
+            int retries = RetryCount;
             while (retries-- > 0) {
                 using (Mutex mutex = new Mutex(false, MD.B(22039))) {
                     Process[] processes = Process.GetProcessesByName(MD.B(22126));
@@ -194,7 +194,7 @@ namespace A {
                             throw;
                         }
 
-                        int attempt = this.C.RetryCount - retries;
+                        int attempt = RetryCount - retries;
                         this.Log.Warn(MD.B(22374), attempt, ex.Message);
                         if (retries == 0 || (ex.ErrorCode != RpcCallRejected && ex.ErrorCode != RpcSystemCallFailed)) {
                             throw;
@@ -222,7 +222,7 @@ namespace A {
             }
 
             if (this.application == null) {
-                throw new System.Runtime.InteropServices.COMException(MD.B(22657), S);
+                throw new System.Runtime.InteropServices.COMException(MD.B(22657), ErrorFail);
             }
 
             this.ProcessId = this.application.ProcessId;
@@ -267,7 +267,7 @@ namespace A {
             this.Log.Debug(MD.B(22936), string.Join(MD.B(8262), processIds));
             foreach (int processId in processIds) {
                 this.Log.Debug(MD.B(23043), processId);
-                this.FG(processId);
+                this.EnsureProcessExited(processId);
             }
         }
     }

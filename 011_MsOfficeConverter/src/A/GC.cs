@@ -124,7 +124,7 @@ namespace A
                 {
                     try
                     {
-                        using (IOfficeHyperlinks<IWordHyperlink> hyperlinks = new KC(range.Hyperlinks))
+                        using (IOfficeHyperlinks<IWordHyperlink> hyperlinks = new WordHyperlinks(range.Hyperlinks))
                         {
                             hyperlinks.Disable(ref disabled, ref skipped);
                         }
@@ -234,7 +234,7 @@ namespace A
         public void FitImages()
         {
             base.DisposedThrow();
-            JD.L(this.document, this.logger);
+            DocumentFieldExtensions.ApplyPictureLimits(this.document, this.logger);
         }
 
         public void AdjustImages()
@@ -385,13 +385,13 @@ namespace A
         public void InsertHeader(IWordApplication wordApp, WordHeader wordHeader)
         {
             base.DisposedThrow();
-            JD.K(this.document, wordApp, wordHeader);
+            DocumentFieldExtensions.ApplyWordHeader(this.document, wordApp, wordHeader);
         }
 
         public IWordRevisions GetRevisions()
         {
             base.DisposedThrow();
-            return new NC(this.document.Revisions, this.markupLayout);
+            return new WordRevisions(this.document.Revisions, this.markupLayout);
         }
 
         public void SetMarkupMode(RenderOptions.WordRenderCommentsMode commentsMode)
@@ -409,12 +409,12 @@ namespace A
                 {
                     Logger logger = this.logger;
                     string str = MD.B(16461);
-                    object[] revMode = new object[] { DC.RevMode, view.RevisionsMode, commentsMode };
+                    object[] revMode = new object[] { WordApplication.RevMode, view.RevisionsMode, commentsMode };
                     logger.Debug(str, revMode);
                     view.ShowComments = commentsMode == RenderOptions.WordRenderCommentsMode.Render;
-                    if (DC.RevMode != -1)
+                    if (WordApplication.RevMode != -1)
                     {
-                        WdRevisionsMode revMode1 = (WdRevisionsMode)DC.RevMode;
+                        WdRevisionsMode revMode1 = (WdRevisionsMode)WordApplication.RevMode;
                         view.MarkupMode = revMode1;
                         view.RevisionsMode = revMode1;
                     }

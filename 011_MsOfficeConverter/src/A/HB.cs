@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using Microsoft.Office.Interop.Excel;
+using MsOfficeConverter;
 using MsOfficeConverter.Interfaces;
 
 namespace A

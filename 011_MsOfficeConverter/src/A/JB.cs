@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Microsoft.Office.Interop.Excel;
+using MsOfficeConverter;
 using MsOfficeConverter.Interfaces;
 
 namespace A

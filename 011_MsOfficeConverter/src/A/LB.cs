@@ -8,7 +8,7 @@ using MsOfficeConverter.Logging;
 
 namespace A
 {
-    internal class LB : P, MsOfficeConverter.Interfaces.IExcelWorksheet
+    internal class LB : MsOfficeConverter.A.ExcelSheet, MsOfficeConverter.Interfaces.IExcelWorksheet
     {
         private readonly Worksheet worksheet;
 
@@ -47,7 +47,7 @@ namespace A
         public override IExcelHyperlinks GetHyperlinks()
         {
             DisposedThrow();
-            return new BB(this.worksheet.Hyperlinks);
+            return new ExcelHyperlinksProxy(this.worksheet.Hyperlinks);
         }
 
         public override IExcelShapes GetShapes()
@@ -169,7 +169,7 @@ namespace A
                 }
             }
             bool printAreaCleared = false;
-            PageSetup pageSetup = VG();
+            PageSetup pageSetup = GetPageSetup();
             try
             {
                 if (options.ExcelRemoveMargins)
@@ -208,7 +208,7 @@ namespace A
                 }
                 else if (options.ExcelOverrideDimensions)
                 {
-                    K paper = J.B(
+                    PaperSizeEstimate paper = ExcelPaperSizeEstimator.Calculate(
                         this.worksheet,
                         options.ExcelPageWidthMin,
                         options.ExcelPageHeightMin,
@@ -263,7 +263,7 @@ namespace A
             switch (gridlinesMode)
             {
                 case RenderOptions.ExcelGridlinesRenderMode.Hide:
-                    PageSetup pageSetup = VG();
+                    PageSetup pageSetup = GetPageSetup();
                     pageSetup.PrintGridlines = false;
                     break;
             }
@@ -287,7 +287,7 @@ namespace A
             }
         }
 
-        protected override PageSetup NF()
+        protected override PageSetup PageSetup()
         {
             DisposedThrow();
             return this.worksheet.PageSetup;

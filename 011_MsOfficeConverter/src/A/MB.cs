@@ -60,7 +60,7 @@ namespace A
         public void CheckSensitiveFieldsOnProtectedSheets(bool renderHeadersAndFooters)
         {
             DisposedThrow();
-            GB.H(workbook, renderHeadersAndFooters, logger);
+            MsOfficeConverter.Spreadsheets.WorkbookPreprocessor.ProcessWorkbook(workbook, renderHeadersAndFooters, logger);
         }
 
         public IExcelSheet GetSheet(int index)
@@ -75,7 +75,7 @@ namespace A
         public IExcelSheets GetSheets()
         {
             DisposedThrow();
-            return new U(workbook.Sheets);
+            return new ExcelSheetsProxy(workbook.Sheets);
         }
 
         public IExcelWorksheets GetWorksheets()
@@ -87,7 +87,7 @@ namespace A
         public IExcelCharts GetCharts()
         {
             DisposedThrow();
-            return new W(workbook.Charts);
+            return new ExcelChartsProxy(workbook.Charts);
         }
 
         public int MakeExportable(RenderOptions.ExcelGridlinesRenderMode gridlinesMode)

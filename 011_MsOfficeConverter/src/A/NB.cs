@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Microsoft.Office.Interop.Excel;
+using MsOfficeConverter;
 using MsOfficeConverter.Interfaces;
 using MsOfficeConverter.Logging;
 
@@ -41,7 +42,7 @@ namespace A
                     Type.Missing,
                     Type.Missing,
                     Type.Missing,
-                    C.IB,
+                    OfficeConverterBase.ListSeparator,
                     Type.Missing,
                     Type.Missing,
                     Type.Missing,

@@ -5,7 +5,7 @@ using MsOfficeConverter.Interfaces;
 
 namespace A
 {
-    internal class PB : U, MsOfficeConverter.Interfaces.IExcelWorksheets
+    internal class PB : ExcelSheetsProxy, MsOfficeConverter.Interfaces.IExcelWorksheets
     {
         internal PB(Sheets sheets) : base(sheets) { }
 

@@ -13,7 +13,7 @@ namespace A
 
     #endregion
 
-    internal class ExcelChartProxy : P, IExcelChart
+    internal class ExcelChartProxy : MsOfficeConverter.A.ExcelSheet, IExcelChart
     {
         private const int DecimalPlaces = 3;
 
@@ -112,7 +112,7 @@ namespace A
 
         #region "Protected methodes"
 
-        protected override ExcelIOP.PageSetup NF()
+        protected override ExcelIOP.PageSetup PageSetup()
         {
             DisposedThrow();
             return this.chart.PageSetup;

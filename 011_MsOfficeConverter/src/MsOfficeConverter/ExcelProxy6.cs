@@ -9,7 +9,7 @@ namespace A
 
     #endregion
 
-    internal class ExcelUnknownSheetProxy : P
+    internal class ExcelUnknownSheetProxy : MsOfficeConverter.A.ExcelSheet
     {
         #region "Constructor"
 
@@ -59,7 +59,7 @@ namespace A
             DisposedThrow();
         }
 
-        protected override ExcelIOP.PageSetup NF()
+        protected override ExcelIOP.PageSetup PageSetup()
         {
             DisposedThrow();
             return null;

@@ -16,7 +16,7 @@ namespace A
         #region Fields
         private const string BlindedString = "***";
         private IOfficeConverter m_converter;
-		private static VC mPidManager;
+		private static SharedMemoryState mPidManager;
         private readonly Dictionary<OfficeFileFormat, IOfficeConverter> m_converters =
             new Dictionary<OfficeFileFormat, IOfficeConverter>(3);
         private Logger m_logger;
@@ -30,7 +30,7 @@ namespace A
             Log.Info(MD.B(31157), WW.ReuseConverter, WW.InitConverters);
             if (!string.IsNullOrEmpty(logFileDirectory))
             {
-             PidManager = new VC(logFileDirectory);
+             PidManager = new SharedMemoryState(logFileDirectory);
             }
         }
 		#endregion
@@ -74,7 +74,7 @@ namespace A
         #endregion
 
         #region Properties
-        public static VC PidManager
+        public static SharedMemoryState PidManager
         {
             get { return mPidManager; }
             private set { mPidManager = value; }
@@ -272,7 +272,7 @@ namespace A
 			m_converter = GetNewConverter(format);
 			var idm = PidManager;
 			if (idm != null)
-				idm.CI(m_converter.IsCommonProcess);
+				idm.SetFlag(m_converter.IsCommonProcess);
 			m_converter.OpenDocument(source, loadOptions.Password, new RenderOptions(loadOptions));
 
 			#endregion

@@ -117,9 +117,9 @@ namespace MsOfficeConverter {
         private static IOfficeConverter CreateDefaultConverter(OfficeFileFormat format, Logger log) {
             switch (format) {
                 case OfficeFileFormat.Word:
-                    return new global::A.HD(log);
+                    return new global::A.WordConverter(log);
                 case OfficeFileFormat.Excel:
-                    return new global::A.E(log);
+                    return new global::MsOfficeConverter.Converters.ExcelConverter(log);
                 case OfficeFileFormat.PowerPoint:
                     return new global::A.PowerPointConverter(log);
                 default:

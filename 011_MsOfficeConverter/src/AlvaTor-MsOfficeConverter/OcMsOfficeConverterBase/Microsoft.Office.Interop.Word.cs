@@ -46,11 +46,9 @@ namespace Microsoft.Office.Interop.Word {
     [System.Runtime.InteropServices.TypeIdentifierAttribute()]
     public interface Columns : System.Collections.IEnumerable {
 
-        Microsoft.Office.Interop.Word.Column this[[System.Runtime.InteropServices.InAttribute()] int Index] {
-            [System.Runtime.InteropServices.DispIdAttribute(0)]
-            [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)]
-            get;
-        }
+        [System.Runtime.InteropServices.DispIdAttribute(0)]
+        [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)]
+        Microsoft.Office.Interop.Word.Column Item([System.Runtime.InteropServices.InAttribute()] int Index);
     }
 
     [System.Runtime.InteropServices.ComImportAttribute()]
@@ -689,8 +687,7 @@ namespace Microsoft.Office.Interop.Word {
             get;
         }
 
-        [System.Runtime.CompilerServices.IndexerName("Information")]
-        object this[[System.Runtime.InteropServices.InAttribute()] Microsoft.Office.Interop.Word.WdInformation Type] {
+        Microsoft.Office.Interop.Word.RangeInformation Information {
             [System.Runtime.InteropServices.DispIdAttribute(313)]
             [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Struct)]
             get;

@@ -12,6 +12,8 @@ using System.Runtime.Serialization.Json;
 using System.Security.Principal;
 using System.Text;
 using Logger = MsOfficeConverter.Logging.Logger;
+using A;
+using Common = A.A;
 
 namespace MsOfficeConverter
 {
@@ -21,7 +23,7 @@ namespace MsOfficeConverter
         const int CannotLoadConfiguration = 1;
         const int ConversionFailed = 2;
         const string ConverterName = "Converter";
-        static TimeoutableCall callLoadDocument;
+        static NamedPipeRequestServer callLoadDocument;
         static Logger logger;
 
         static int Main(string[] args)
@@ -352,17 +354,17 @@ namespace MsOfficeConverter
             {
                 try
                 {
-                    using (ExporterCount converterCount = new ExporterCount(outputDir, logger))
+                    using (RequestHandler converterCount = new RequestHandler(outputDir, logger))
                     {
                         logger.Info(Resource.InitializeExporter);
                         Stopwatch stopwatch = Stopwatch.StartNew();
                         converterCount.Initialize();
                         logger.Info(Resource.InitializeExporterCompleted, converterCount.ConverterCount, stopwatch.ElapsedMilliseconds);
 
-                        using (callLoadDocument = new TimeoutableCall(converterCount))
+                        using (callLoadDocument = new NamedPipeRequestServer(converterCount))
                         {
                             logger.Info(Resource.CallLoadDocument);
-                            callLoadDocument.LoadDocument(inputPath);
+                            callLoadDocument.Run(inputPath);
                             logger.Info(Resource.CallLoadDocumentFinished);
                         }
                     }
@@ -859,7 +861,7 @@ namespace MsOfficeConverter
             {
                 logger.Debug(Resource.CancelOperation);
 
-                callLoadDocument.Cancel();
+                callLoadDocument.CloseConnection();
                 logger.Debug(Resource.CancelOperationFinished);
                 args.Cancel = true;
             }

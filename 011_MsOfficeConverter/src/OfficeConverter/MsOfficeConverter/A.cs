@@ -579,10 +579,10 @@ namespace A
                 try
                 {
                     StartApplication();
-                    VC pidManager = FD.PidManager;
+                    SharedMemoryState pidManager = RequestHandler.PidManager;
                     if (pidManager != null)
                     {
-                        pidManager.AI(ConverterType, ProcessId);
+                        pidManager.SetProcessId(ConverterType, ProcessId);
                     }
                 }
                 catch (System.Runtime.InteropServices.COMException ex)
@@ -807,10 +807,10 @@ namespace A
             bool repair = false;
             while (retries-- > 0)
             {
-                BD.XC state = new BD.XC();
+                WindowWatcher.WatchState state = new WindowWatcher.WatchState();
                 try
                 {
-                    using (BD watchdog = new BD(ProcessId, state, Log))
+                    using (WindowWatcher watchdog = new WindowWatcher(ProcessId, state, Log))
                     {
                         OpenDocumentCore(path, password ?? string.Empty, repair);
                     }
@@ -923,10 +923,10 @@ namespace A
                     ProcessId = 0;
                 }
             }
-            VC pidManager = FD.PidManager;
+            SharedMemoryState pidManager = RequestHandler.PidManager;
             if (pidManager != null)
             {
-                pidManager.AI(ConverterType, 0);
+                pidManager.SetProcessId(ConverterType, 0);
             }
             return true;
         }

@@ -12,7 +12,7 @@ namespace A
     using System.Linq;
     using System.Threading;
 
-    internal class WordConverter : C
+    internal class WordConverter : OfficeConverterBase
     {
         private IWordApplication application;
         private IWordDocument document;
@@ -48,17 +48,17 @@ namespace A
             get { return this.document != null && this.document.HasPassword; }
         }
 
-        protected override IOfficeDocument YE
+        protected override IOfficeDocument Document
         {
             get { return this.document; }
         }
 
-        protected override int ZE()
+        protected override int PrepareDocument()
         {
             return this.document.InvalidateSignatures();
         }
 
-        protected override void IF()
+        protected override void DisableExternalHyperlinks()
         {
             try
             {
@@ -74,7 +74,7 @@ namespace A
             }
         }
 
-        protected override OutputFileFormat JF(string extension, OfficeFeature feature)
+        protected override OutputFileFormat ResolveOutputFormat(string extension, OfficeFeature feature)
         {
             OutputFileFormat format;
             if ((feature == OfficeFeature.SaveAs) &&
@@ -86,17 +86,17 @@ namespace A
             return OutputFileFormat.Unsupported;
         }
 
-        protected override void KF(string fileName, OutputFileFormat format)
+        protected override void SaveDocumentAs(string fileName, OutputFileFormat format)
         {
             this.document.SaveAs(fileName, format);
         }
 
-        protected override WorkbookShapes LF(string fileName, OutputFileFormat format, string sheetName)
+        protected override WorkbookShapes ExtractShapes(string fileName, OutputFileFormat format, string sheetName)
         {
             throw new NotSupportedException(MD.B(21382));
         }
 
-        protected override void CF()
+        protected override void CloseOfficeDocument()
         {
             if (this.revisions != null)
             {
@@ -123,24 +123,24 @@ namespace A
             }
         }
 
-        protected override int DF()
+        protected override int CountPages()
         {
             return this.document.CalcPageCount();
         }
 
-        protected override List<SheetInfo> EF()
+        protected override List<SheetInfo> ReadSheets()
         {
             return null;
         }
 
-        protected override void FF(string fileName, int pageCount, ConvertOptions options)
+        protected override void ExportDocument(string fileName, int pageCount, ConvertOptions options)
         {
-            base.FF(fileName, pageCount, options);
+            base.ExportDocument(fileName, pageCount, options);
 
             this.document.ExportToPdf(fileName, pageCount, options);
         }
 
-        protected override CompareResult GF(
+        protected override CompareResult CompareFiles(
             string originalFile, string originalPassword, string revisedFile, string revisedPassword, string resultFile, bool readOnly)
         {
             if (string.IsNullOrEmpty(originalPassword))
@@ -250,7 +250,7 @@ namespace A
             return result;
         }
 
-        protected override DocumentRevisions HF(int start, int count)
+        protected override DocumentRevisions ReadRevisions(int start, int count)
         {
             if (this.revisions == null)
             {
@@ -336,7 +336,7 @@ namespace A
             return result;
         }
 
-        protected override void MF()
+        protected override void QuitApplication()
         {
             if (this.application == null)
             {
@@ -353,9 +353,9 @@ namespace A
             }
         }
 
-        protected override void BF(string fileName, string password, bool readOnly)
+        protected override void OpenDocumentCore(string fileName, string password, bool readOnly)
         {
-            base.BF(fileName, password, readOnly);
+            base.OpenDocumentCore(fileName, password, readOnly);
 
             Log.Debug(MD.B(32850), readOnly);
 
@@ -438,7 +438,7 @@ namespace A
             }
         }
 
-        protected override void AF()
+        protected override void StartApplication()
         {
             if (this.application != null)
             {
@@ -481,7 +481,7 @@ namespace A
 
                         foreach (int processId in newIds)
                         {
-                            FG(processId);
+                            EnsureProcessExited(processId);
                         }
                     }
                     catch (AbandonedMutexException ex)

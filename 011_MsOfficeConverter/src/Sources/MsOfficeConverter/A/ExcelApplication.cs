@@ -11,6 +11,7 @@ using System.Runtime.InteropServices;
 using System.Globalization;
 using MsOfficeConverter.IO;
 using System.Diagnostics;
+using ConverterSettings = A.A;
 
 namespace MsOfficeConverter.A {
     /// <summary>
@@ -52,7 +53,7 @@ namespace MsOfficeConverter.A {
         public int ProcessId {
             get {
                 DisposedThrow();
-                return ProcessHelper.GetProcessIdByWindowHandle(__application.Hwnd);
+                return SharedMemoryState.GetWindowProcessId(__application.Hwnd);
             }
         }
         
@@ -157,7 +158,7 @@ namespace MsOfficeConverter.A {
             if(workbooks == null) {
                 throw new Exception("Cannot get workbooks collection (Excel is corrupted maybe).");
             }
-            return new ExcelWorkbooks(workbooks, __log);
+            return new NB(workbooks, __log);
         }
 
         protected override void Dispose(bool disposing) {

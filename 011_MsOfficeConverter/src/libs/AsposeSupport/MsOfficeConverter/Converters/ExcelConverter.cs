@@ -13,7 +13,7 @@ namespace MsOfficeConverter.Converters
 {
   using MsOfficeConverter.Misc;
 
-  internal class ExcelConverter : BaseOfficeConverter
+  internal class ExcelConverter : global::A.OfficeConverterBase
     {
         const int HrCellOverflowReduceFont = unchecked((int)0x800A03EC);
 
@@ -39,7 +39,7 @@ namespace MsOfficeConverter.Converters
             get { return excelWorkbook != null ? excelWorkbook.HasPassword : false; }
         }
 
-        protected override IOfficeDocument OfficeDocument
+        protected override IOfficeDocument Document
         {
             get { return excelWorkbook; }
         }
@@ -59,12 +59,12 @@ namespace MsOfficeConverter.Converters
         
         static readonly Dictionary<string, OutputFileFormat> SaveAsFormats = new Dictionary<string, OutputFileFormat>(1, StringComparer.OrdinalIgnoreCase)
                                                                              {
-                                                                                 { ".xlsx", OutputFileFormat.Xlsx }
+                                                                                 { "xlsx", OutputFileFormat.Xlsx }
                                                                              };
 
         static readonly Dictionary<string, OutputFileFormat> ShapeFormats = new Dictionary<string, OutputFileFormat>(1, StringComparer.OrdinalIgnoreCase)
                                                                             {
-                                                                                { ".png", OutputFileFormat.Png }
+                                                                                { "png", OutputFileFormat.Png }
                                                                             };
 
         public ExcelConverter(Logger log)
@@ -73,12 +73,12 @@ namespace MsOfficeConverter.Converters
         }
 
         /// <returns>Number of changed settings</returns>
-        protected override int ConfigurePageBreakPreview()
+        protected override int PrepareDocument()
         {
             return excelWorkbook.InvalidateSignatures();
         }
 
-        protected override void ConfigureSheet()
+        protected override void DisableExternalHyperlinks()
         {
             int disabledCount = 0;
             int failedCount = 0;
@@ -107,7 +107,7 @@ namespace MsOfficeConverter.Converters
             }
         }
 
-        protected override OutputFileFormat GetOutputFileFormat(string fileExt, OfficeFeature feature)
+        protected override OutputFileFormat ResolveOutputFormat(string fileExt, OfficeFeature feature)
         {
             OutputFileFormat format;
             bool found;
@@ -134,7 +134,7 @@ namespace MsOfficeConverter.Converters
             excelWorkbook.SaveAs(outputFilename, format);
         }
 
-        protected override WorkbookShapes GetWorkbookShapes(string outFolder, OutputFileFormat fileFormat,
+        protected override WorkbookShapes ExtractShapes(string outFolder, OutputFileFormat fileFormat,
           string sheetFilter)
         {
             bool isSheetFilter = !string.IsNullOrEmpty(sheetFilter);
@@ -228,7 +228,7 @@ namespace MsOfficeConverter.Converters
             return result;
         }
         
-        protected override void Post()
+        protected override void CloseOfficeDocument()
         {
             if (excelWorkbook == null) return;
 
@@ -246,7 +246,7 @@ namespace MsOfficeConverter.Converters
             }
         }
         
-        protected override int InternalGetSlideShowPageCount()
+        protected override int CountPages()
         {
             if (slideShowPageCount != -1)
             {
@@ -311,7 +311,7 @@ namespace MsOfficeConverter.Converters
             return newCount;
         }
         
-        protected override List<SheetInfo> InternalGetSheetsInfo()
+        protected override List<SheetInfo> ReadSheets()
         {
             var res = new List<SheetInfo>(sheetsPageCount.Count);
             int nextIndex = 0;
@@ -333,7 +333,7 @@ namespace MsOfficeConverter.Converters
             return res;
         }
         
-        protected override void InternalExportToPdf(string outputFilename, int pageType, ConvertOptions cvOpts)
+        protected override void ExportDocument(string outputFilename, int pageType, ConvertOptions cvOpts)
         {
             if (workbookSheetsCount == -1 || sheetsPageCount.Count < workbookSheetsCount)
             {
@@ -372,7 +372,7 @@ namespace MsOfficeConverter.Converters
 
                     if (lastPageCount == 0)
                     {
-                        lastPageCount = this.InternalGetSlideShowPageCount();
+                        lastPageCount = this.CountPages();
 
                         if (pageType > 0 && lastPageCount > 0 && pageType > lastPageCount)
                         {
@@ -407,7 +407,7 @@ namespace MsOfficeConverter.Converters
             }
         }
         
-        protected override CompareResult InternalCompare(
+        protected override CompareResult CompareFiles(
             string originalDoc,
             string originalDocExt,
             string changedDoc,
@@ -418,12 +418,12 @@ namespace MsOfficeConverter.Converters
             throw new NotSupportedException(Resources.Error_DoesNotSupport);
         }
         
-        protected override DocumentRevisions InternalGetRevisions(int startIndex, int length)
+        protected override DocumentRevisions ReadRevisions(int startIndex, int length)
         {
             throw new NotSupportedException(Resources.Error_DoesNotSupport);
         }
         
-        protected override void Pre()
+        protected override void QuitApplication()
         {
             if (this.excelApplication == null) return;
 
@@ -437,7 +437,7 @@ namespace MsOfficeConverter.Converters
             }
         }
         
-        protected override void InternalOpen(string inputFilename, string password, bool isTemplate)
+        protected override void OpenDocumentCore(string inputFilename, string password, bool isTemplate)
         {
             Log.Debug("Configuring", isTemplate);
 
@@ -462,7 +462,7 @@ namespace MsOfficeConverter.Converters
             this.excelApplication.SetActivePrinter("PDF");
         }
         
-        protected override void StartApp()
+        protected override void StartApplication()
         {
             if (this.excelApplication != null) return;
 

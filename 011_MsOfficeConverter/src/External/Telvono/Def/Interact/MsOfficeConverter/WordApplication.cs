@@ -9,6 +9,8 @@ using System.Diagnostics;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Linq.Expressions;
 using System.Dynamic;
+using A;
+using Settings = A.A;
 
 namespace MsOfficeConverter
 {
@@ -114,8 +116,8 @@ namespace MsOfficeConverter
             DisposedThrow();
             Document compared =
             app.CompareDocuments(
-            ((WordDocument)(object)docOrig).Native,
-            ((WordDocument)(object)docRev).Native,
+            ((global::A.GC)(object)docOrig).YE,
+            ((global::A.GC)(object)docRev).YE,
             WdCompareDestination.wdCompareDestinationNew,
             WdGranularity.wdGranularityWordLevel,
             true,
@@ -130,7 +132,7 @@ namespace MsOfficeConverter
             true,
             "PERCIVE",
             true);
-            return new WordDocument(compared, log);
+            return new global::A.GC(compared, log);
         }
 
         public void Quit()
