@@ -16,6 +16,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         int HWND { [DispId(2031)] get; }
         PpAlertLevel DisplayAlerts { [DispId(2034)] get; [DispId(2034)] set; }
         AutoCorrect AutoCorrect { [DispId(2041)] get; }
+        bool DisplayDocumentInformationPanel { [DispId(2045)] get; [DispId(2045)] set; }
 
         [DispId(2021)]
         void Quit();
@@ -44,6 +45,9 @@ namespace Microsoft.Office.Interop.PowerPoint
     public interface Presentation : _Presentation
     {
         SignatureSet Signatures { [DispId(2092)] get; }
+
+        [DispId(2035)]
+        void SaveAs(string FileName, PpSaveAsFileType FileFormat, MsoTriState EmbedTrueTypeFonts);
     }
 
     [ComImport, Guid("91493469-5A91-11CF-8700-00AA0060263B"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
@@ -100,6 +104,8 @@ namespace Microsoft.Office.Interop.PowerPoint
     public interface PrintRange
     {
     }
+
+    public enum PpSaveAsFileType { ppSaveAsPresentation = 1, ppSaveAsPDF = 32 }
 
     public enum PpPrintRangeType { ppPrintAll = 1, ppPrintSelection = 2, ppPrintCurrent = 3, ppPrintSlideRange = 4, ppPrintNamedSlideShow = 5 }
 }
