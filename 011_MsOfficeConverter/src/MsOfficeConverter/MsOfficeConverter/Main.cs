@@ -12,7 +12,6 @@ using System.Runtime.Serialization.Json;
 using System.Security.Principal;
 using System.Text;
 using Logger = MsOfficeConverter.Logging.Logger;
-using A;
 using Common = A.A;
 
 namespace MsOfficeConverter
@@ -23,7 +22,7 @@ namespace MsOfficeConverter
         const int CannotLoadConfiguration = 1;
         const int ConversionFailed = 2;
         const string ConverterName = "Converter";
-        static NamedPipeRequestServer callLoadDocument;
+        static global::A.NamedPipeRequestServer callLoadDocument;
         static Logger logger;
 
         static int Main(string[] args)
@@ -343,7 +342,8 @@ namespace MsOfficeConverter
             }
             logName += Resource.String_Dash + GetProcessId();
 
-            logger = Logger.Create(logName, logDir, loglevel, false);
+            logger = Logger.Create(logName, logDir == null ? null : Path.Combine(logDir, logName + ".log"), 0, false);
+            if (loglevel > 0) logger.Level = (LogLevel)loglevel;
 
             LogNETConfigurationInfo();
             logger.Print(Resource.DocumentInfo, inputPath);
@@ -354,14 +354,14 @@ namespace MsOfficeConverter
             {
                 try
                 {
-                    using (RequestHandler converterCount = new RequestHandler(outputDir, logger))
+                    using (global::A.RequestHandler converterCount = new global::A.RequestHandler(outputDir, logger))
                     {
                         logger.Info(Resource.InitializeExporter);
                         Stopwatch stopwatch = Stopwatch.StartNew();
                         converterCount.Initialize();
                         logger.Info(Resource.InitializeExporterCompleted, converterCount.ConverterCount, stopwatch.ElapsedMilliseconds);
 
-                        using (callLoadDocument = new NamedPipeRequestServer(converterCount))
+                        using (callLoadDocument = new global::A.NamedPipeRequestServer(converterCount))
                         {
                             logger.Info(Resource.CallLoadDocument);
                             callLoadDocument.Run(inputPath);
@@ -564,7 +564,8 @@ namespace MsOfficeConverter
         {
             var requestId = "hang-fix-" + GetProcessId();
 
-            logger = Logger.Create(requestId, logDir, loglevel, false);
+            logger = Logger.Create(requestId, logDir == null ? null : Path.Combine(logDir, requestId + ".log"), 0, false);
+            if (loglevel > 0) logger.Level = (LogLevel)loglevel;
 
             LogNETConfigurationInfo();
 
