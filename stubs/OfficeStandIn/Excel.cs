@@ -326,6 +326,12 @@ namespace OfficeStandIn
             Id = (int)properties.Id.Value;
             Name = properties.Name;
             Type = properties.Parent.Parent is Xdr.Picture ? "picture" : properties.Parent.Parent is Xdr.GraphicFrame ? "chart" : "autoShape";
+            DocumentFormat.OpenXml.Drawing.Extents extents = properties.Parent.Parent.Descendants<DocumentFormat.OpenXml.Drawing.Extents>().FirstOrDefault();
+            if (extents != null)
+            {
+                Width = extents.Cx.Value / 12700.0;
+                Height = extents.Cy.Value / 12700.0;
+            }
         }
 
         public int Id { get; private set; }
@@ -333,8 +339,8 @@ namespace OfficeStandIn
         public string Type { get; private set; }
         public double X { get { return 0; } }
         public double Y { get { return 0; } }
-        public double Width { get { return 0; } }
-        public double Height { get { return 0; } }
+        public double Width { get; private set; }
+        public double Height { get; private set; }
 
         public void CopyToClipboard()
         {
@@ -404,6 +410,8 @@ namespace OfficeStandIn
         {
             this.links = links;
         }
+
+        public new int Count { get { return links; } }
 
         public void Disable(ref int disabled, ref int skipped)
         {
