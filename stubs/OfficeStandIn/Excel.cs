@@ -114,7 +114,7 @@ namespace OfficeStandIn
             {
                 throw new COMException("Document not saved.", unchecked((int)0x800A03EC));
             }
-            StandInOffice.WritePdf(dstFile, pages.Where((sheet, i) => pageNumber == -1 || pageNumber == i + 1).Select(sheet => sheet.Text));
+            StandInPdf.Write(dstFile, pages.Where((sheet, i) => pageNumber == -1 || pageNumber == i + 1).Select(sheet => sheet.Text));
         }
 
         public void CheckSensitiveFieldsOnProtectedSheets(bool renderHeadersAndFooters)
@@ -210,7 +210,7 @@ namespace OfficeStandIn
 
         public void ExportToPdf(string dstFile, int sheetPageNumber, bool useIso, bool includeStructureTags)
         {
-            StandInOffice.WritePdf(dstFile, new[] { Text });
+            StandInPdf.Write(dstFile, new[] { Text });
         }
 
         public void Dispose()

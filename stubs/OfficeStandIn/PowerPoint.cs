@@ -99,7 +99,7 @@ namespace OfficeStandIn
             {
                 throw new System.Runtime.InteropServices.COMException("An error occurred while PowerPoint was saving the file.", -2147467259);
             }
-            StandInOffice.WritePdf(dstFile, slides.Where(slide => pageNumber == -1 ? !slide.IsHidden() : slide.SlideNumber == pageNumber).Select(slide => slide.Text));
+            StandInPdf.Write(dstFile, slides.Where(slide => pageNumber == -1 ? !slide.IsHidden() : slide.SlideNumber == pageNumber).Select(slide => slide.Text));
         }
 
         public IPowerPointSlides GetSlides()

@@ -11,9 +11,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.CompilerServices;
 using MsOfficeConverter.Factories;
-using UglyToad.PdfPig.Content;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
-using UglyToad.PdfPig.Writer;
 
 namespace System.Runtime.CompilerServices
 {
@@ -73,27 +70,6 @@ namespace OfficeStandIn
             }
         }
 
-        /// <summary>Writes a PDF with one page per entry holding its lines of text.</summary>
-        internal static void WritePdf(string path, IEnumerable<IList<string>> pages)
-        {
-            var builder = new PdfDocumentBuilder();
-            PdfDocumentBuilder.AddedFont font = builder.AddStandard14Font(Standard14Font.Helvetica);
-            foreach (IList<string> lines in pages)
-            {
-                PdfPageBuilder page = builder.AddPage(PageSize.A4);
-                double y = 800;
-                foreach (string line in lines)
-                {
-                    if (line.Length > 0 && y > 40)
-                    {
-                        page.AddText(Printable(line), 11, new UglyToad.PdfPig.Core.PdfPoint(40, y), font);
-                    }
-                    y -= 16;
-                }
-            }
-            File.WriteAllBytes(path, builder.Build());
-        }
-
         /// <summary>Writes a blank image of the given size in points.</summary>
         internal static void WriteBlankImage(string path, double width, double height)
         {
@@ -105,19 +81,6 @@ namespace OfficeStandIn
                 }
                 bitmap.Save(path, ImageFormat.Png);
             }
-        }
-
-        private static string Printable(string text)
-        {
-            var chars = text.ToCharArray();
-            for (int i = 0; i < chars.Length; i++)
-            {
-                if (chars[i] < ' ' || chars[i] > '~')
-                {
-                    chars[i] = ' ';
-                }
-            }
-            return new string(chars);
         }
     }
 }

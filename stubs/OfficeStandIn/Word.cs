@@ -175,7 +175,7 @@ namespace OfficeStandIn
                     pages.Add(PageText(page));
                 }
             }
-            StandInOffice.WritePdf(dstFile, pages);
+            StandInPdf.Write(dstFile, pages);
         }
 
         public void SaveAs(string filename, OutputFileFormat outFormat)
