@@ -31,7 +31,7 @@ public class DetectorTests : IDisposable
         return path;
     }
 
-    // "\x05DocumentSummaryInformation" with an empty first section and a user-defined second section
+    // "\u0005DocumentSummaryInformation" with an empty first section and a user-defined second section
     // (codepage 1252, dictionary of names, one VT_LPWSTR property).
     private static byte[] SummaryInformation(string name, string value)
     {
@@ -111,10 +111,10 @@ public class DetectorTests : IDisposable
         var empty = Guid.Empty.ToString();
         var label = "MSIP_Label_2096f6a2-d2f7-48be-b329-b73aaa526e5d_Enabled";
 
-        Assert.Equal(FileFormat.CfbProtected, Detector.Detect(Cfb(empty, encrypted, ("\x05DocumentSummaryInformation", SummaryInformation(label, "true")))));
-        Assert.Equal(FileFormat.CfbUnspecified, Detector.Detect(Cfb(empty, encrypted, ("\x05DocumentSummaryInformation", SummaryInformation(label, "false")))));
+        Assert.Equal(FileFormat.CfbProtected, Detector.Detect(Cfb(empty, encrypted, ("\u0005DocumentSummaryInformation", SummaryInformation(label, "true")))));
+        Assert.Equal(FileFormat.CfbUnspecified, Detector.Detect(Cfb(empty, encrypted, ("\u0005DocumentSummaryInformation", SummaryInformation(label, "false")))));
         Assert.Equal(FileFormat.CfbUnspecified, Detector.Detect(Cfb(empty, encrypted)));
-        Assert.Equal(FileFormat.CfbUnspecified, Detector.Detect(Cfb(empty, ("\x05DocumentSummaryInformation", SummaryInformation(label, "true")))));
+        Assert.Equal(FileFormat.CfbUnspecified, Detector.Detect(Cfb(empty, ("\u0005DocumentSummaryInformation", SummaryInformation(label, "true")))));
     }
 
     [Fact]

@@ -44,7 +44,9 @@ namespace MsOfficeConverter.Tests
         [InlineData("Error: -loglevel needs a number.", "windows7hangfix", "-loglevel")]
         [InlineData("Error: info needs a file.", "INFO")]
         [InlineData("Error: copyandconvert needs a page number and a file.", "copyandconvert")]
+        [InlineData("Error: copyandconvert needs a page number and a file.", "copyandconvert", "1")]
         [InlineData("Error: saveas needs a file and a destination.", "saveas")]
+        [InlineData("Error: saveas needs a file and a destination.", "saveas", "a.docx")]
         [InlineData("Error: the arguments are missing.", "compare", "a.docx", "b.docx")]
         [InlineData("Error: the arguments are missing.", "exportshapes", "a.xlsx", "out")]
         public void MissingArgumentPrintsItsErrorAndTheUsageAndExitsWith1(string error, params string[] args)

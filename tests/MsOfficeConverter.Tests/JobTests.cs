@@ -80,7 +80,7 @@ namespace MsOfficeConverter.Tests
         [Fact]
         public void SaveAsToAnUnsupportedFormatFails()
         {
-            Assert.Contains("The output file format is not supported.", Run(2, "saveas", Samples.Docx(folder), Path.Combine(folder, "copy.pdf")));
+            Assert.Contains("The destination format is not defined.", Run(2, "saveas", Samples.Docx(folder), Path.Combine(folder, "copy.pdf")));
         }
 
         [Fact]
@@ -103,15 +103,19 @@ namespace MsOfficeConverter.Tests
         public void ExportShapesWritesTheChartAsAnImageAndTheResultJson()
         {
             string outdir = Path.Combine(folder, "shapes");
-            Run(0, "exportshapes", Samples.Xlsx(folder), outdir, "png");
+            Assert.Contains("Shapes: " + outdir + Environment.NewLine, Run(0, "exportshapes", Samples.Xlsx(folder), outdir, "png"));
             string json = File.ReadAllText(Path.Combine(outdir, "result.json"));
-            string image = Path.Combine(outdir, "2_0_png.2");
+            string image = Path.Combine(outdir, "2_0_png.png");
             Assert.Equal("{\"OK\":{\"exportShapes\":{\"shapes\":[{\"outputFile\":\"" + image.Replace("/", "\\/") + "\",\"sheetName\":\"Chart1\",\"id\":0,\"name\":\"Chart1\",\"type\":\"Chart\",\"x\":0,\"y\":0,\"width\":360,\"height\":216}]}}}", json);
             using (var bitmap = new System.Drawing.Bitmap(image))
             {
                 Assert.Equal(360, bitmap.Width);
                 Assert.Equal(216, bitmap.Height);
             }
+
+            string bmpdir = Path.Combine(folder, "bmp");
+            Assert.Contains("Error: The destination format is not defined.", Run(2, "exportshapes", Samples.Xlsx(folder), bmpdir, "bmp"));
+            Assert.False(Directory.Exists(bmpdir));
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace MsOfficeConverter
     public enum OutputFileFormat
     {
         Undefined,
-        Unsupported,
+        Unsupported = Undefined,
         Docx,
         Xlsx,
         Png

@@ -59,7 +59,7 @@ internal sealed class CfbStorage : IDisposable
     #region Constants
 
     private const string NameEncryptedPackage = "EncryptedPackage";
-    private const string NameDocumentSummaryInformation = "\x05DocumentSummaryInformation";
+    private const string NameDocumentSummaryInformation = "\u0005DocumentSummaryInformation";
 
     #endregion Constants
 

@@ -182,7 +182,7 @@ namespace MsOfficeConverter
                 }
                 else if (args[0].Equals(Resource.CopyAndConvert, StringComparison.OrdinalIgnoreCase))
                 {
-                    if (args.Length < 2)
+                    if (args.Length < 3)
                     {
                         Console.WriteLine(Resource.ErrorCopyAndConvertArgs);
                         PrintUsage();
@@ -205,7 +205,7 @@ namespace MsOfficeConverter
                 }
                 else if (args[0].Equals(Resource.ActionSaveAs, StringComparison.OrdinalIgnoreCase))
                 {
-                    if (args.Length < 2)
+                    if (args.Length < 3)
                     {
                         Console.WriteLine(Resource.ErrorSaveAs);
                         PrintUsage();
@@ -240,7 +240,7 @@ namespace MsOfficeConverter
                     }
 
                     ExportShapes(args[1], args[2], args[3], args.Length > 4 ? args[4] : null);
-                    Console.WriteLine(Resource.PrintShapesOutdir, args[3]);
+                    Console.WriteLine(Resource.PrintShapesOutdir, args[2]);
                 }
                 else
                 {

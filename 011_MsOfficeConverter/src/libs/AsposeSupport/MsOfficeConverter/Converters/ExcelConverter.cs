@@ -669,7 +669,7 @@ namespace MsOfficeConverter.Converters
             string json = workbookShape.ToString("j");
             Log.Debug("Attempting to copy workbook shape {0}", json);
             string outFile = Path.Combine(outFolder,
-              string.Format("{0}_{1}_{2}.{0}", excelSheet.Index, shapeId, format));
+              string.Format("{0}_{1}_{2}.{2}", excelSheet.Index, shapeId, format));
             using (ExcelClipboardReader clipboardReader = new ExcelClipboardReader(RetryCount, Log))
             {
                 try
@@ -715,7 +715,7 @@ namespace MsOfficeConverter.Converters
             string json = workbookShape.ToString("j");
             Log.Debug("Attempting to export chart {0}", json);
             string outFile = Path.Combine(outFolder,
-              string.Format("{0}_{1}_{2}.{0}", excelChart.Index, shapeId, format));
+              string.Format("{0}_{1}_{2}.{2}", excelChart.Index, shapeId, format));
 
             try
             {
