@@ -1,12 +1,15 @@
 // Stands in for the WiX Burn engine, the native host of a managed bootstrapper application. Start loads the
 // bootstrapper as Burn's managed host does: an AppDomain configured by the BA folder's BootstrapperCore.config, whose
 // BootstrapperApplicationFactory creates the class named by the [BootstrapperApplication] attribute and hands it the
-// engine and the command; then OnStartup. The engine holds the bundle's string variables and records what the
-// bootstrapper asks of it (Detect, Plan, Apply, Log, Quit); the caller plays the engine's callbacks (OnPlanComplete...).
+// engine and the command; then OnStartup. Windows keeps System.DirectoryServices.AccountManagement in its GAC; Mono
+// lacks it, so the domain is given the stand-in that sits beside the engine. The engine holds the bundle's string
+// variables and records what the bootstrapper asks of it (Detect, Plan, Apply, Log, Quit); the caller plays the
+// engine's callbacks (OnPlanComplete...).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
@@ -26,6 +29,8 @@ namespace BurnEngine
         {
             var setup = new AppDomainSetup { ApplicationBase = baFolder, ConfigurationFile = Path.Combine(baFolder, "BootstrapperCore.config") };
             var domain = AppDomain.CreateDomain("BootstrapperApplication", null, setup);
+            var engineFolder = Path.GetDirectoryName(typeof(StandInEngine).Assembly.Location);
+            domain.Load(AssemblyName.GetAssemblyName(Path.Combine(engineFolder, "System.DirectoryServices.AccountManagement.dll")));
             var factory = (IBootstrapperApplicationFactory)domain.CreateInstanceAndUnwrap(typeof(BootstrapperApplicationFactory).Assembly.FullName, typeof(BootstrapperApplicationFactory).FullName);
             object command = new Command();
             typeof(Command).GetField("action", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(command, action);

@@ -10,7 +10,7 @@ namespace PCCWPFPayload.Tests
 {
     // Burn (the stand-in engine) loads PCCWPFCustomBootstrapper from this folder through BootstrapperCore.config and
     // its [BootstrapperApplication] attribute, then calls OnStartup, which runs Run on the "UIThread".
-    public class BootstrapperTests
+    public class BootstrapperTests : IDisposable
     {
         private const string UserMessage = "PrizmDoc Server requires a valid service user name and password in order to install.";
         private const string PathMessage = "PrizmDoc Server cannot be installed to a path containing spaces. Please install PrizmDoc Server to a path without spaces.";
@@ -19,11 +19,14 @@ namespace PCCWPFPayload.Tests
 
         private static string BaFolder => AppDomain.CurrentDomain.BaseDirectory;
 
+        private readonly string home = Environment.CurrentDirectory;
+        private string drive;
+
         // The bundle's variables as Bundle.wxs defines them, on a machine with .NET 8 (or none) under C:\Program Files\dotnet.
         // Mono reads a Windows path as one file name in the current directory, so the machine's C:\ is a fresh current directory.
-        private static StandInEngine Machine(bool dotnet = true, string serviceUser = "LocalSystem", string installFolder = @"C:\Prizm", string ignorePathSpaces = "", string elevated = "1")
+        private StandInEngine Machine(bool dotnet = true, string serviceUser = "LocalSystem", string installFolder = @"C:\Prizm", string ignorePathSpaces = "", string elevated = "1")
         {
-            var drive = Path.Combine(Path.GetTempPath(), "bundle-" + Guid.NewGuid().ToString("N"));
+            drive = Path.Combine(Path.GetTempPath(), "bundle-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(drive);
             Environment.CurrentDirectory = drive;
             if (dotnet)
@@ -43,6 +46,12 @@ namespace PCCWPFPayload.Tests
             engine.Variables["IgnorePathSpaces"] = ignorePathSpaces;
             engine.Variables["WixBundleElevated"] = elevated;
             return engine;
+        }
+
+        public void Dispose()
+        {
+            Environment.CurrentDirectory = home;
+            if (drive != null) Directory.Delete(drive, true);
         }
 
         [Fact]
