@@ -8,57 +8,6 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-// Runs HttpServerHost.exe as the README starts it (Main → Application_Start → WebServer → HttpListenerHandler →
-// PccHttpHandlerWrapper → ApiV1 → handler, with the kernel the program builds) and talks to it on loopback.
-public sealed class Server : IDisposable
-{
-    readonly Process process;
-    public readonly int Port;
-
-    public Server() : this(260) { }
-
-    internal Server(int executionTimeout)
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var dir = AppDomain.CurrentDomain.BaseDirectory;
-        var config = Path.Combine(dir, "host-" + Port + ".json");
-        File.WriteAllText(config, "{\"httpService\":{\"hostNames\":[\"127.0.0.1\"],\"port\":" + Port + "},\"httpRuntime\":{\"executionTimeout\":" + executionTimeout + "}}");
-        process = new Process
-        {
-            StartInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "HttpServerHost.exe") + "\" --config \"" + config + "\"")
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = dir,
-            }
-        };
-        var started = new ManualResetEventSlim();
-        process.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.Contains("HTTP listener started.")) started.Set(); };
-        process.Start();
-        process.BeginOutputReadLine();
-        Assert.True(started.Wait(TimeSpan.FromSeconds(60)), "the server did not log that its listener started");
-    }
-
-    public HttpWebResponse Get(string path)
-    {
-        var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + Port + path);
-        try { return (HttpWebResponse)request.GetResponse(); }
-        catch (WebException ex) when (ex.Response != null) { return (HttpWebResponse)ex.Response; }
-    }
-
-    public static string Body(HttpWebResponse response)
-    {
-        using (var reader = new StreamReader(response.GetResponseStream())) return reader.ReadToEnd();
-    }
-
-    public void Dispose()
-    {
-        if (!process.HasExited) process.Kill();
-        process.Dispose();
-    }
-}
-
 public class ServerTests : IClassFixture<Server>
 {
     readonly Server server;

@@ -59,9 +59,9 @@ namespace MiveNia
 		public string ViewingSessionPropertyExternalId { get; set; } = ".*";
 		public string ViewingSessionPropertyDocumentExtension { get; set; } = ".*";
 		public string ViewingSessionPropertyCountOfInitalPages { get; set; } = "min=0 max=10000";
-		public string ViewingSessionPropertyDocumentSource { get; set; } = ".*";
-		public string ViewingSessionPropertyPageContentEncryption { get; set; } = ".*";
-		public string ViewingSessionPropertyServerCaching { get; set; } = ".*";
+		public string ViewingSessionPropertyDocumentSource { get; set; } = "api,http,file";
+		public string ViewingSessionPropertyPageContentEncryption { get; set; } = "any";
+		public string ViewingSessionPropertyServerCaching { get; set; } = "any";
 		public string Html5RenderRasterResolution { get; set; } = "min=0 max=800";
 		public string Html5RenderAcceptableRasterValue { get; set; } = "any";
 		public int Html5RenderSvgMaxImageSize { get; set; } = 8000;
@@ -70,7 +70,7 @@ namespace MiveNia
 
 		public bool IsLinuxSystem { get { return Environment.OSVersion.Platform == PlatformID.Unix || Environment.OSVersion.Platform == PlatformID.MacOSX; } }
 		public byte[] PredefinedKey { get; set; } = new byte[32];
-		public bool ServerIsStandAlone { get; set; } = true;
+		public bool ServerIsStandAlone { get; set; } = false;
 		public bool ResourcesAreStoredInRam { get; set; } = false;
 		public bool RetainContextOnHealthIssue { get; set; } = false;
 		public bool EncryptPageContent { get; set; } = false;
