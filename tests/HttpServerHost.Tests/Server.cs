@@ -96,6 +96,15 @@ public sealed class Server : IDisposable
         return (string)Json("POST", "/PCCIS/V1/ViewingSession", properties)["viewingSessionId"];
     }
 
+    // A session on this document, its source uploaded and the session started as a viewer starts it; its public id.
+    public string Open(byte[] document, string extension)
+    {
+        var id = NewSession();
+        Call("PUT", "/PCCIS/V1/ViewingSession/" + id + "/SourceFile?FileExtension=" + extension, document).Close();
+        Call("POST", "/PCCIS/V1/ViewingSession/" + id + "/Notification/SessionStarted", "{\"viewer\":\"html5\"}").Close();
+        return id;
+    }
+
     public static string Body(HttpWebResponse response)
     {
         using (var reader = new StreamReader(response.GetResponseStream())) return reader.ReadToEnd();
