@@ -74,6 +74,7 @@ static class Program
         Route("POST", "/ERS/relation", (r, m) => Report("relation", r));
         Route("POST", "/public-request-service/external/GET/(?<scheme>[^/]+)/(?<rest>.*)", PublicGet);
         WorkFiles.AddRoutes();
+        Text.AddRoutes();
 
         // A plain TCP listener: the server's licence request is a POST with no body and no Content-Length,
         // which Mono's HttpListener refuses (411).

@@ -96,7 +96,7 @@ class HttpPostSearchTask : PccHandler
                     int remainingRequestTimeInMs = (int)((ApiV1.DocumentInteractiveTimeoutAlarm - (long)(DateTime.UtcNow - new DateTime(2013, 1, 1)).TotalMilliseconds));
                     TextSearchContextResponse searchContextResponse = viewingSession.GetSearchContext(remainingRequestTimeInMs);
 
-                    input.contextId = searchContextResponse.contextId;
+                    input.input.contextId = searchContextResponse.contextId;
                 }
                 catch (Exception exception)
                 {
@@ -115,7 +115,7 @@ class HttpPostSearchTask : PccHandler
 
                 if (imageResponse.StatusCode == 480 && imageResponse.StatusDescription == ResourceNotUsableException.ErrorCode)
                 {
-                    TextSearchContextResponse result = pccTextService.GetSearchContext((string)input.contextId, ApiV1.PageInteractiveTimeoutAlarm);
+                    TextSearchContextResponse result = pccTextService.GetSearchContext((string)input.input.contextId, ApiV1.PageInteractiveTimeoutAlarm);
 
                     if (!string.IsNullOrEmpty(result.errorCode) && result.errorCode.Equals(TooManyPagesInSourceDocumentException.ErrorCode, StringComparison.Ordinal))
                     {
