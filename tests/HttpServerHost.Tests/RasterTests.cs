@@ -73,48 +73,48 @@ public class RasterTests : IClassFixture<Server>
     [Fact]
     public void TheDocumentAttributesCountTheFrames()
     {
-        Assert.Equal(2, (int)server.Json("GET", V1 + "/Document/" + tiff + "/Attributes")["pageCount"]);
-        Assert.Equal(1, (int)server.Json("GET", V1 + "/Document/" + png + "/Attributes")["pageCount"]);
+        Assert.Equal(2, (int)server.Json("GET", V1 + "/Document/u" + tiff + "/Attributes")["pageCount"]);
+        Assert.Equal(1, (int)server.Json("GET", V1 + "/Document/u" + png + "/Attributes")["pageCount"]);
     }
 
     [Fact]
     public void EachPageIsItsFrameScaledWithTheEvaluationWatermark()
     {
-        using (var page = Image("/Page/" + tiff + "/0?ContentType=png&Scale=1"))
+        using (var page = Image("/Page/u" + tiff + "/0?ContentType=png&Scale=1"))
         {
             Assert.Equal(new Size(400, 300), page.Size);
             Assert.Equal(Color.FromArgb(200, 200, 200), page.GetPixel(0, page.Height - 1));
             var marked = Enumerable.Range(0, page.Width * page.Height).Count(i => page.GetPixel(i % page.Width, i / page.Width) != Color.FromArgb(200, 200, 200));
             Assert.InRange(marked, page.Width * page.Height / 20, page.Width * page.Height / 2);
         }
-        using (var page = Image("/Page/" + tiff + "/0?ContentType=png&Scale=0.5"))
+        using (var page = Image("/Page/u" + tiff + "/0?ContentType=png&Scale=0.5"))
             Assert.Equal(new Size(200, 150), page.Size);
-        using (var page = Image("/Page/" + tiff + "/1?ContentType=jpeg", "image/jpeg"))
+        using (var page = Image("/Page/u" + tiff + "/1?ContentType=jpeg", "image/jpeg"))
             Assert.Equal(new Size(200, 100), page.Size);
     }
 
     [Fact]
     public void ATileIsTheRectangleOfTheScaledPageClippedToIt()
     {
-        using (var tile = Image("/Page/" + tiff + "/0/Tile/100/50/64/32?ContentType=png&Scale=0.5"))
+        using (var tile = Image("/Page/u" + tiff + "/0/Tile/100/50/64/32?ContentType=png&Scale=0.5"))
             Assert.Equal(new Size(64, 32), tile.Size);
-        using (var tile = Image("/Page/" + tiff + "/0/Tile/180/140/64/32?ContentType=png&Scale=0.5"))
+        using (var tile = Image("/Page/u" + tiff + "/0/Tile/180/140/64/32?ContentType=png&Scale=0.5"))
             Assert.Equal(new Size(20, 10), tile.Size);
     }
 
     [Fact]
     public void AThumbnailFitsTheBoxKeepingTheProportions()
     {
-        using (var thumbnail = Image("/Page/" + tiff + "/1/100x100?ContentType=png"))
+        using (var thumbnail = Image("/Page/u" + tiff + "/1/100x100?ContentType=png"))
             Assert.Equal(new Size(100, 50), thumbnail.Size);
-        using (var thumbnail = Image("/Page/" + png + "/0/60x60?ContentType=png"))
+        using (var thumbnail = Image("/Page/u" + png + "/0/60x60?ContentType=png"))
             Assert.Equal(new Size(60, 40), thumbnail.Size);
     }
 
     [Fact]
     public void PageAttributesAreThePagesSize()
     {
-        var attributes = server.Json("GET", V1 + "/Page/" + tiff + "/1/Attributes");
+        var attributes = server.Json("GET", V1 + "/Page/u" + tiff + "/1/Attributes");
         Assert.Equal(200, (int)attributes["imageWidth"]);
         Assert.Equal(100, (int)attributes["imageHeight"]);
     }
@@ -122,7 +122,7 @@ public class RasterTests : IClassFixture<Server>
     [Fact]
     public void APagePastTheEndIsNotCreated()
     {
-        using (var response = server.Get(V1 + "/Page/" + tiff + "/2?ContentType=png"))
+        using (var response = server.Get(V1 + "/Page/u" + tiff + "/2?ContentType=png"))
             Assert.Equal(500, (int)response.StatusCode);
     }
 }

@@ -100,8 +100,8 @@ public sealed class Server : IDisposable
     public string Open(byte[] document, string extension)
     {
         var id = NewSession();
-        Call("PUT", "/PCCIS/V1/ViewingSession/" + id + "/SourceFile?FileExtension=" + extension, document).Close();
-        Call("POST", "/PCCIS/V1/ViewingSession/" + id + "/Notification/SessionStarted", "{\"viewer\":\"html5\"}").Close();
+        Call("PUT", "/PCCIS/V1/ViewingSession/u" + id + "/SourceFile?FileExtension=" + extension, document).Close();
+        Call("POST", "/PCCIS/V1/ViewingSession/u" + id + "/Notification/SessionStarted", "{\"viewer\":\"html5\"}").Close();
         return id;
     }
 

@@ -25,7 +25,7 @@ public class TextTests : IClassFixture<Server>
         foreach (var words in new[] { "alpha bravo", "charlie delta" })
             builder.AddPage(PageSize.A4).AddText(words, 12, new PdfPoint(72, 720), font);
         id = server.NewSession();
-        using (var response = server.Call("PUT", V1 + "/ViewingSession/" + id + "/SourceFile?FileExtension=pdf", builder.Build()))
+        using (var response = server.Call("PUT", V1 + "/ViewingSession/u" + id + "/SourceFile?FileExtension=pdf", builder.Build()))
             Assert.Equal(200, (int)response.StatusCode);
     }
 

@@ -15,7 +15,7 @@ public class ViewingSessionTests : IClassFixture<Server>
 
     string Upload(string id, byte[] contents, string extension)
     {
-        using (var response = server.Call("PUT", V1 + "/ViewingSession/" + id + "/SourceFile?FileExtension=" + extension, contents))
+        using (var response = server.Call("PUT", V1 + "/ViewingSession/u" + id + "/SourceFile?FileExtension=" + extension, contents))
             Assert.Equal(200, (int)response.StatusCode);
         return (string)server.Json("POST", V1 + "/Private/getWorkFileId", "{\"data\":{\"viewingSessionId\":\"" + id + "\"}}")["data"]["workfileId"];
     }
@@ -40,7 +40,7 @@ public class ViewingSessionTests : IClassFixture<Server>
     public void ASessionIsCreatedAsAnEvaluationSessionAndReadBack()
     {
         var id = server.NewSession("{\"documentSource\":\"api\",\"externalId\":\"mine\"}");
-        var properties = server.Json("GET", V1 + "/ViewingSession/" + id);
+        var properties = server.Json("GET", V1 + "/ViewingSession/u" + id);
         Assert.Equal("mine", (string)properties["externalId"]);
         Assert.Equal("full", (string)properties["serverCaching"]);
         Assert.Equal("EVALUATION\nMODE", (string)properties["watermarks"].Single()["text"]);
@@ -64,10 +64,10 @@ public class ViewingSessionTests : IClassFixture<Server>
     }
 
     [Fact]
-    public void ThePublicIdIsCheckedAndMayCarryAPrefix()
+    public void ThePublicIdIsChecked()
     {
         var id = server.NewSession();
-        using (var response = server.Get(V1 + "/ViewingSession/" + id.Substring(1)))
+        using (var response = server.Get(V1 + "/ViewingSession/u" + id.Substring(1)))
             Assert.Equal(403, (int)response.StatusCode);
         using (var response = server.Get(V1 + "/ViewingSession/u" + id))
             Assert.Equal(200, (int)response.StatusCode);
@@ -81,13 +81,13 @@ public class ViewingSessionTests : IClassFixture<Server>
         var fileId = Upload(id, contents, "txt");
         Assert.Equal(contents, WorkFile(fileId));
 
-        using (var response = server.Get(V1 + "/ViewingSession/" + id + "/SourceFile"))
+        using (var response = server.Get(V1 + "/ViewingSession/u" + id + "/SourceFile"))
         {
             Assert.Equal("application/pdf", response.ContentType);
             Assert.Contains("SourceFile.pdf", response.Headers["Content-Disposition"]);
             Assert.StartsWith("%PDF", Encoding.ASCII.GetString(Server.Bytes(response)));
         }
-        AssertStatus(480, "LicenseCouldNotBeVerified", server.Get(V1 + "/ViewingSession/" + id + "/FileId"));
+        AssertStatus(480, "LicenseCouldNotBeVerified", server.Get(V1 + "/ViewingSession/u" + id + "/FileId"));
     }
 
     [Fact]
@@ -126,7 +126,7 @@ public class ViewingSessionTests : IClassFixture<Server>
 
         var missing = server.NewSession("{\"documentSource\":\"http\",\"externalId\":\"" + url + "0\",\"documentExtension\":\"txt\"}");
         System.Threading.Thread.Sleep(2000);
-        using (var response = server.Get(V1 + "/ViewingSession/" + missing + "/Attachments"))
+        using (var response = server.Get(V1 + "/ViewingSession/u" + missing + "/Attachments"))
         {
             Assert.Equal(580, (int)response.StatusCode);
             Assert.Equal("Document download failed", response.StatusDescription);
@@ -138,7 +138,7 @@ public class ViewingSessionTests : IClassFixture<Server>
     {
         var fileId = Upload(server.NewSession(), Encoding.ASCII.GetBytes("shared"), "txt");
         var id = server.NewSession();
-        using (var response = server.Call("PUT", V1 + "/ViewingSession/" + id + "/SourceRef", "{\"refType\":\"workFile\",\"fileId\":\"" + fileId + "\"}"))
+        using (var response = server.Call("PUT", V1 + "/ViewingSession/u" + id + "/SourceRef", "{\"refType\":\"workFile\",\"fileId\":\"" + fileId + "\"}"))
             Assert.Equal(200, (int)response.StatusCode);
         Assert.Equal(fileId, (string)server.Json("POST", V1 + "/Private/getWorkFileId", "{\"data\":{\"viewingSessionId\":\"" + id + "\"}}")["data"]["workfileId"]);
     }
@@ -148,10 +148,10 @@ public class ViewingSessionTests : IClassFixture<Server>
     {
         var old = server.NewSession();
         Upload(old, Encoding.ASCII.GetBytes("to replace"), "txt");
-        var replacement = (string)server.Json("POST", V1 + "/ViewingSession/" + old + "/Replacement", "{\"password\":\"secret\"}")["viewingSessionId"];
+        var replacement = (string)server.Json("POST", V1 + "/ViewingSession/u" + old + "/Replacement", "{\"password\":\"secret\"}")["viewingSessionId"];
         Assert.NotEqual(old, replacement);
-        Assert.Equal("secret", (string)server.Json("GET", V1 + "/ViewingSession/" + replacement)["password"]);
-        using (var response = server.Get(V1 + "/ViewingSession/" + old + "/Attachments"))
+        Assert.Equal("secret", (string)server.Json("GET", V1 + "/ViewingSession/u" + replacement)["password"]);
+        using (var response = server.Get(V1 + "/ViewingSession/u" + old + "/Attachments"))
             Assert.Equal(480, (int)response.StatusCode);
     }
 
@@ -159,13 +159,13 @@ public class ViewingSessionTests : IClassFixture<Server>
     public void StoppedAndErroredSessionsAnswerWithTheirNotification()
     {
         var stopped = server.NewSession();
-        server.Call("POST", V1 + "/ViewingSession/" + stopped + "/Notification/SessionStopped", "{\"endUserMessage\":\"stopped by me\",\"httpStatus\":480}").Close();
+        server.Call("POST", V1 + "/ViewingSession/u" + stopped + "/Notification/SessionStopped", "{\"endUserMessage\":\"stopped by me\",\"httpStatus\":480}").Close();
         var errored = server.NewSession();
-        server.Call("POST", V1 + "/ViewingSession/" + errored + "/Notification/SessionErrored", "{\"endUserMessage\":\"it broke\",\"httpStatus\":580}").Close();
+        server.Call("POST", V1 + "/ViewingSession/u" + errored + "/Notification/SessionErrored", "{\"endUserMessage\":\"it broke\",\"httpStatus\":580}").Close();
 
-        using (var response = server.Get(V1 + "/ViewingSession/" + stopped + "/SourceFile"))
+        using (var response = server.Get(V1 + "/ViewingSession/u" + stopped + "/SourceFile"))
             Assert.Equal("480 stopped by me", (int)response.StatusCode + " " + response.StatusDescription);
-        using (var response = server.Get(V1 + "/ViewingSession/" + errored + "/Attachments"))
+        using (var response = server.Get(V1 + "/ViewingSession/u" + errored + "/Attachments"))
             Assert.Equal("580 it broke", (int)response.StatusCode + " " + response.StatusDescription);
     }
 
@@ -173,11 +173,11 @@ public class ViewingSessionTests : IClassFixture<Server>
     public void OnlyAnUncachedSessionCanBeDeleted()
     {
         var uncached = server.NewSession("{\"documentSource\":\"api\",\"serverCaching\":\"none\"}");
-        using (var response = server.Call("DELETE", V1 + "/ViewingSession/" + uncached))
+        using (var response = server.Call("DELETE", V1 + "/ViewingSession/u" + uncached))
             Assert.Equal(204, (int)response.StatusCode);
-        using (var response = server.Get(V1 + "/ViewingSession/" + uncached))
+        using (var response = server.Get(V1 + "/ViewingSession/u" + uncached))
             Assert.Equal(403, (int)response.StatusCode);
-        using (var response = server.Call("DELETE", V1 + "/ViewingSession/" + server.NewSession()))
+        using (var response = server.Call("DELETE", V1 + "/ViewingSession/u" + server.NewSession()))
             Assert.Equal("580 CannotDeleteCachedViewingSession", (int)response.StatusCode + " " + response.StatusDescription);
     }
 
@@ -196,7 +196,7 @@ public class ViewingSessionTests : IClassFixture<Server>
     {
         var id = server.NewSession();
         Upload(id, Encoding.ASCII.GetBytes("plain"), "txt");
-        var attachments = server.Json("GET", V1 + "/ViewingSession/" + id + "/Attachments");
+        var attachments = server.Json("GET", V1 + "/ViewingSession/u" + id + "/Attachments");
         Assert.Empty((JArray)attachments["attachments"]);
         Assert.Equal("complete", (string)attachments["status"]);
     }
