@@ -1,7 +1,7 @@
 // Stands in for the back-end services the viewing server (009/006) calls, as one program on this machine:
 // the service registry (Consul-like health query, every name pointing at this program), the licensing service,
 // which always refuses (isValid false), so the server runs in its evaluation mode, the WorkFile service
-// (WorkFiles.cs), error reporting, the public-request service, the converters (Raster.cs, Pdf.cs) and the text service (Text.cs).
+// (WorkFiles.cs), error reporting, the public-request service, the converters (Raster.cs, Pdf.cs, DocumentConversion.cs) and the text service (Text.cs).
 // Start: mono Backends.exe [--port N] (default 18680); start the server with DRARIVAN_SERVICE_REGISTRY_PORT=N.
 // The configured *ServicerUri services are reached under their prefix (e.g. http://127.0.0.1:N/WFS/Private/...).
 using System;
@@ -76,6 +76,7 @@ static class Program
         WorkFiles.AddRoutes();
         Raster.AddRoutes();
         Pdf.AddRoutes();
+        DocumentConversion.AddRoutes();
         Text.AddRoutes();
 
         // A plain TCP listener: the server's licence request is a POST with no body and no Content-Length,

@@ -44,14 +44,14 @@ public class ComparisonTests : IClassFixture<Server>
     [Fact]
     public void AComparisonSourceRefIsNotLicensed()
     {
-        AssertNotLicensed(server.Call("PUT", V1 + "/ViewingSession/" + id + "/SourceRef",
+        AssertNotLicensed(server.Call("PUT", V1 + "/ViewingSession/u" + id + "/SourceRef",
             "{\"refType\":\"comparison\",\"original\":{\"refType\":\"workFile\",\"fileId\":\"a\"},\"revised\":{\"refType\":\"workFile\",\"fileId\":\"b\"}}"));
     }
 
     [Fact]
     public void AViewingSessionHasNoRevisionData()
     {
-        using (var response = server.Call("PUT", V1 + "/ViewingSession/" + id + "/SourceFile?FileExtension=txt", Encoding.ASCII.GetBytes("no revisions")))
+        using (var response = server.Call("PUT", V1 + "/ViewingSession/u" + id + "/SourceFile?FileExtension=txt", Encoding.ASCII.GetBytes("no revisions")))
             Assert.Equal(200, (int)response.StatusCode);
         Assert.Equal("{\"changes\":[]}", server.Json("GET", V1 + "/viewingSessions/" + id + "/revisionData").ToString(Newtonsoft.Json.Formatting.None));
     }

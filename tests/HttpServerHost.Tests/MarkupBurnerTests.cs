@@ -14,23 +14,23 @@ public class MarkupBurnerTests : IClassFixture<Server>
     {
         this.server = server;
         id = server.NewSession();
-        using (var response = server.Call("PUT", V1 + "/ViewingSession/" + id + "/SourceFile?FileExtension=txt", Encoding.ASCII.GetBytes("burn me")))
+        using (var response = server.Call("PUT", V1 + "/ViewingSession/u" + id + "/SourceFile?FileExtension=txt", Encoding.ASCII.GetBytes("burn me")))
             Assert.Equal(200, (int)response.StatusCode);
     }
 
     [Fact]
     public void PostingMarkupStartsTheCannedBurner()
     {
-        var burner = server.Json("POST", V1 + "/ViewingSession/" + id + "/MarkupBurner", "{\"marks\":[]}");
+        var burner = server.Json("POST", V1 + "/ViewingSession/u" + id + "/MarkupBurner", "{\"marks\":[]}");
         Assert.Equal(Canned + " processing 0", burner["processId"] + " " + burner["state"] + " " + burner["percentComplete"]);
     }
 
     [Fact]
     public void TheCannedBurnerIsCompleteAndNoOtherExists()
     {
-        var burner = server.Json("GET", V1 + "/ViewingSession/" + id + "/MarkupBurner/" + Canned);
+        var burner = server.Json("GET", V1 + "/ViewingSession/u" + id + "/MarkupBurner/" + Canned);
         Assert.Equal(Canned + " complete 100", burner["processId"] + " " + burner["state"] + " " + burner["percentComplete"]);
-        using (var response = server.Get(V1 + "/ViewingSession/" + id + "/MarkupBurner/other"))
+        using (var response = server.Get(V1 + "/ViewingSession/u" + id + "/MarkupBurner/other"))
             Assert.Equal(404, (int)response.StatusCode);
     }
 
@@ -38,9 +38,9 @@ public class MarkupBurnerTests : IClassFixture<Server>
     public void TheBurnedDocumentIsTheUnlicensedPdf()
     {
         byte[] unlicensed;
-        using (var response = server.Get(V1 + "/ViewingSession/" + id + "/SourceFile"))
+        using (var response = server.Get(V1 + "/ViewingSession/u" + id + "/SourceFile"))
             unlicensed = Server.Bytes(response);
-        using (var response = server.Get(V1 + "/ViewingSession/" + id + "/MarkupBurner/" + Canned + "/Document"))
+        using (var response = server.Get(V1 + "/ViewingSession/u" + id + "/MarkupBurner/" + Canned + "/Document"))
         {
             Assert.Equal("application/pdf", response.ContentType);
             Assert.Contains("file-" + Canned + ".pdf", response.Headers["Content-Disposition"]);
