@@ -1,5 +1,5 @@
-// Stands in for Office's PDF export, in both stand-in Offices (011's here, 005's in stubs/MSOStandIn), and for the PDFs
-// conversion service's one-page PDFs (stubs/Backends): writes each page's lines of text with PdfPig's builder.
+// Stands in for Office's PDF export, in both stand-in Offices (011's here, 005's in stubs/MSOStandIn), and for the PDFs of
+// the document, HTML and email conversion stand-ins (stubs/Backends): writes each page's lines of text with PdfPig's builder.
 using System.Collections.Generic;
 using System.IO;
 using UglyToad.PdfPig.Content;
