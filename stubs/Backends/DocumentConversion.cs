@@ -1,6 +1,6 @@
 // Stands in for the document conversion service ("document-conversion-service" in the registry), which turns Office
 // documents into one-page PDFs. A context names its source work file; its pages are counted from the document, read
-// with DocumentFormat.OpenXml: a .txt by lines (LinesPerPage a page), a .docx by its explicit page breaks, an .xlsx by
+// with DocumentFormat.OpenXml (stubs/MSOStandIn/OpenXmlPages.cs, shared with 005's stand-in Office): a .txt by lines (LinesPerPage a page), a .docx by its explicit page breaks, an .xlsx by
 // its sheets (one page each, with their names), a .pptx by its slides. The "pagecount" artifact answers the count (and
 // the sheets); a "pdf" artifact is the requested page's text written at "path" as a one-page PDF
 // (stubs/OfficeStandIn/StandInPdf.cs, shared with the stand-in Offices).
@@ -9,14 +9,9 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
-using DocumentFormat.OpenXml.Packaging;
+using MSOStandIn;
 using Newtonsoft.Json.Linq;
-using D = DocumentFormat.OpenXml.Drawing;
-using P = DocumentFormat.OpenXml.Presentation;
-using S = DocumentFormat.OpenXml.Spreadsheet;
-using W = DocumentFormat.OpenXml.Wordprocessing;
 
 static class DocumentConversion
 {
@@ -92,56 +87,17 @@ static class DocumentConversion
                     pages.Add(lines.Skip(i).Take(LinesPerPage).ToList());
                 break;
             case ".docx":
-                using (var document = WordprocessingDocument.Open(path, false))
-                {
-                    pages.Add(new List<string>());
-                    foreach (var paragraph in document.MainDocumentPart.Document.Body.Descendants<W.Paragraph>())
-                    {
-                        var line = new StringBuilder();
-                        foreach (var element in paragraph.Descendants())
-                            if (element is W.Break && ((W.Break)element).Type != null && ((W.Break)element).Type.Value == W.BreakValues.Page)
-                            {
-                                pages.Last().Add(line.ToString());
-                                line.Clear();
-                                pages.Add(new List<string>());
-                            }
-                            else if (element is W.Text)
-                                line.Append(((W.Text)element).Text);
-                        pages.Last().Add(line.ToString());
-                    }
-                }
+                pages.AddRange(OpenXmlPages.Word(path));
                 break;
             case ".xlsx":
-                using (var document = SpreadsheetDocument.Open(path, false))
-                {
-                    var workbook = document.WorkbookPart;
-                    var strings = workbook.SharedStringTablePart?.SharedStringTable;
-                    foreach (var sheet in workbook.Workbook.Sheets.Elements<S.Sheet>())
-                    {
-                        sheets.Add(sheet.Name);
-                        pages.Add(((WorksheetPart)workbook.GetPartById(sheet.Id)).Worksheet.Descendants<S.Row>()
-                            .Select(row => string.Join(" ", row.Elements<S.Cell>().Select(cell => Value(cell, strings)))).ToList());
-                    }
-                }
+                pages.AddRange(OpenXmlPages.Excel(path, sheets));
                 break;
             case ".pptx":
-                using (var document = PresentationDocument.Open(path, false))
-                {
-                    var presentation = document.PresentationPart;
-                    foreach (var id in presentation.Presentation.SlideIdList.Elements<P.SlideId>())
-                        pages.Add(((SlidePart)presentation.GetPartById(id.RelationshipId)).Slide.Descendants<D.Paragraph>().Select(p => p.InnerText).ToList());
-                }
+                pages.AddRange(OpenXmlPages.PowerPoint(path));
                 break;
             default:
                 throw new NotSupportedException("The stand-in reads .txt, .docx, .xlsx and .pptx documents, not " + Path.GetFileName(path));
         }
         return pages;
-    }
-
-    static string Value(S.Cell cell, S.SharedStringTable strings)
-    {
-        if (cell.DataType != null && cell.DataType.Value == S.CellValues.SharedString)
-            return strings.ElementAt(int.Parse(cell.CellValue.Text)).InnerText;
-        return cell.DataType != null && cell.DataType.Value == S.CellValues.InlineString ? cell.InnerText : cell.CellValue?.Text ?? "";
     }
 }

@@ -4,10 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using DocumentFormat.OpenXml.Packaging;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
-using S = DocumentFormat.OpenXml.Spreadsheet;
 
 namespace MSOStandIn
 {
@@ -49,30 +47,11 @@ namespace MSOStandIn
 
     internal class ExcelWorkbook : Workbook
     {
-        private readonly List<List<string>> pages = new List<List<string>>();
+        private readonly List<List<string>> pages;
 
         internal ExcelWorkbook(string path)
         {
-            using (SpreadsheetDocument document = SpreadsheetDocument.Open(path, false))
-            {
-                WorkbookPart workbook = document.WorkbookPart;
-                S.SharedStringTable strings = workbook.SharedStringTablePart?.SharedStringTable;
-                foreach (S.Sheet sheet in workbook.Workbook.Sheets.Elements<S.Sheet>())
-                {
-                    var worksheet = workbook.GetPartById(sheet.Id) as WorksheetPart;
-                    pages.Add(worksheet == null ? new List<string>() : worksheet.Worksheet.Descendants<S.Row>()
-                        .Select(row => string.Join(" ", row.Elements<S.Cell>().Select(cell => Value(cell, strings)))).ToList());
-                }
-            }
-        }
-
-        private static string Value(S.Cell cell, S.SharedStringTable strings)
-        {
-            if (cell.DataType != null && cell.DataType.Value == S.CellValues.SharedString)
-            {
-                return strings.ElementAt(int.Parse(cell.CellValue.Text)).InnerText;
-            }
-            return cell.DataType != null && cell.DataType.Value == S.CellValues.InlineString ? cell.InnerText : cell.CellValue?.Text ?? "";
+            pages = OpenXmlPages.Excel(path, new List<string>());
         }
 
         public bool Saved { get; set; }

@@ -3,11 +3,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DocumentFormat.OpenXml.Packaging;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.PowerPoint;
-using P = DocumentFormat.OpenXml.Presentation;
-using D = DocumentFormat.OpenXml.Drawing;
 
 namespace MSOStandIn
 {
@@ -41,19 +38,11 @@ namespace MSOStandIn
 
     internal class PowerPointPresentation : Presentation, PrintOptions
     {
-        private readonly List<List<string>> pages = new List<List<string>>();
+        private readonly List<List<string>> pages;
 
         internal PowerPointPresentation(string path)
         {
-            using (PresentationDocument document = PresentationDocument.Open(path, false))
-            {
-                PresentationPart presentation = document.PresentationPart;
-                foreach (P.SlideId id in presentation.Presentation.SlideIdList.Elements<P.SlideId>())
-                {
-                    var slide = (SlidePart)presentation.GetPartById(id.RelationshipId);
-                    pages.Add(slide.Slide.Descendants<D.Paragraph>().Select(paragraph => paragraph.InnerText).ToList());
-                }
-            }
+            pages = OpenXmlPages.PowerPoint(path);
         }
 
         public MsoTriState Saved { get; set; }

@@ -4,13 +4,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
-using DocumentFormat.OpenXml;
-using DocumentFormat.OpenXml.Packaging;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Word;
 using WordRange = Microsoft.Office.Interop.Word.Range;
-using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace MSOStandIn
 {
@@ -81,31 +77,11 @@ namespace MSOStandIn
 
     internal class WordDocument : Document
     {
-        private readonly List<List<string>> pages = new List<List<string>> { new List<string>() };
+        private readonly List<List<string>> pages;
 
         internal WordDocument(string path)
         {
-            using (WordprocessingDocument document = WordprocessingDocument.Open(path, false))
-            {
-                foreach (W.Paragraph paragraph in document.MainDocumentPart.Document.Body.Descendants<W.Paragraph>())
-                {
-                    var line = new StringBuilder();
-                    foreach (OpenXmlElement element in paragraph.Descendants())
-                    {
-                        if (element is W.Break && ((W.Break)element).Type != null && ((W.Break)element).Type.Value == W.BreakValues.Page)
-                        {
-                            pages.Last().Add(line.ToString());
-                            line.Clear();
-                            pages.Add(new List<string>());
-                        }
-                        else if (element is W.Text)
-                        {
-                            line.Append(((W.Text)element).Text);
-                        }
-                    }
-                    pages.Last().Add(line.ToString());
-                }
-            }
+            pages = OpenXmlPages.Word(path);
         }
 
         public bool Saved { get; set; }
