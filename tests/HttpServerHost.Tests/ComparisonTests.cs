@@ -27,18 +27,13 @@ public class ComparisonTests : IClassFixture<Server>
         }
     }
 
-    [Fact]
-    public void TheOriginalIsNotLicensed()
+    [Theory]
+    [InlineData("original")]
+    [InlineData("revised")]
+    public void TheComparisonSourceFilesAreNotLicensed(string which)
     {
-        AssertNotLicensed(server.Call("PUT", V1 + "/viewingSessions/" + id + "/sourceFile/original?FileExtension=docx", Encoding.ASCII.GetBytes("original")));
-        AssertNotLicensed(server.Get(V1 + "/viewingSessions/" + id + "/sourceFile/original"));
-    }
-
-    [Fact]
-    public void TheRevisedIsNotLicensed()
-    {
-        AssertNotLicensed(server.Call("PUT", V1 + "/viewingSessions/" + id + "/sourceFile/revised?FileExtension=docx", Encoding.ASCII.GetBytes("revised")));
-        AssertNotLicensed(server.Get(V1 + "/viewingSessions/" + id + "/sourceFile/revised"));
+        AssertNotLicensed(server.Call("PUT", V1 + "/viewingSessions/" + id + "/sourceFile/" + which + "?FileExtension=docx", Encoding.ASCII.GetBytes(which)));
+        AssertNotLicensed(server.Get(V1 + "/viewingSessions/" + id + "/sourceFile/" + which));
     }
 
     [Fact]
