@@ -23,15 +23,20 @@ static class Documents
     {
         Program.Route("POST", "/HTMLCS/convert", (r, m) =>
         {
-            var html = File.ReadAllText((string)r.Data["src"]);
-            var text = Regex.Replace(Regex.Replace(html, @"<(script|style)\b.*?</\1\s*>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase), @"<[^>]*>", " ");
-            WritePdf((string)r.Data["dest"], WebUtility.HtmlDecode(text));
+            WritePdf((string)r.Data["dest"], WithoutTags(File.ReadAllText((string)r.Data["src"])));
             return Response.Data(new JObject());
         });
         Program.Route("POST", "/ECS/convert", (r, m) => Email(r.Data, (string)r.Data["dest"], null));
         Program.Route("POST", "/ECS/extractAttachments", (r, m) => Email(r.Data, null, (string)r.Data["dest"]));
         Program.Route("POST", "/VCS/documentAttributes", (r, m) => Response.Data(new JObject { ["pageCount"] = 1, ["confidence"] = 100 }));
         Program.Route("POST", "/VCS/convert", (r, m) => Drawing(r.Data));
+    }
+
+    // The text of an HTML page: scripts and styles dropped, tags made spaces, entities decoded.
+    static string WithoutTags(string html)
+    {
+        var text = Regex.Replace(Regex.Replace(html, @"<(script|style)\b.*?</\1\s*>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase), @"<[^>]*>", " ");
+        return WebUtility.HtmlDecode(text);
     }
 
     // A PDF of the text, its lines wrapped at 90 characters, 45 lines a page.
@@ -67,7 +72,7 @@ static class Documents
         {
             var message = MimeKit.MimeMessage.Load(src);
             headers = "From: " + message.From + "\nTo: " + message.To + "\nSubject: " + message.Subject + "\nDate: " + message.Date;
-            body = message.TextBody ?? Regex.Replace(message.HtmlBody ?? "", @"<[^>]*>", " ");
+            body = message.TextBody ?? WithoutTags(message.HtmlBody ?? "");
             foreach (var attachment in message.Attachments.OfType<MimeKit.MimePart>())
                 using (var bytes = new MemoryStream())
                 {
@@ -102,8 +107,7 @@ static class Documents
         if (format.StartsWith("svg"))
             File.WriteAllText(dest, "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"792\" height=\"612\" viewBox=\"0 0 792 612\"><rect x=\"36\" y=\"36\" width=\"720\" height=\"540\" fill=\"none\" stroke=\"black\"/>" +
                 "<text x=\"396\" y=\"306\" text-anchor=\"middle\" font-family=\"Helvetica\" font-size=\"18\">" + SecurityElement.Escape(label) + "</text>" +
-                string.Concat((data["watermarks"] as JArray ?? new JArray()).Where(w => (string)w["type"] == "text").Select(w =>
-                    "<text x=\"396\" y=\"406\" text-anchor=\"middle\" font-size=\"" + w["fontSize"] + "\" opacity=\"" + w["opacity"] + "\">" + SecurityElement.Escape(((string)w["text"]).Replace("\n", " ")) + "</text>")) + "</svg>");
+                Pdf.SvgWatermarks((data["watermarks"] as JArray ?? new JArray()).Cast<JObject>()) + "</svg>");
         else
             using (var image = new Bitmap(792, 612))
             {

@@ -5,6 +5,7 @@
 // both. A document that needs a password it was not given answers 480 with error number 480000010.
 // /extractPortfolioFiles writes the PDF's embedded files into "target" and lists them.
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -58,11 +59,7 @@ static class Pdf
             foreach (var word in words)
                 svg.AppendFormat("<text x=\"{0}\" y=\"{1}\" font-size=\"{2}\" font-family=\"Helvetica\">{3}</text>",
                     Number(word.BoundingBox.Left), Number(page.Height - word.BoundingBox.Bottom), Number(word.Letters[0].PointSize), SecurityElement.Escape(word.Text));
-            foreach (var watermark in watermarks.Where(w => (string)w["type"] == "text"))
-                svg.AppendFormat("<text x=\"50%\" y=\"50%\" text-anchor=\"middle\" font-family=\"{0}\" font-size=\"{1}\" font-weight=\"{2}\" fill=\"{3}\" opacity=\"{4}\">{5}</text>",
-                    (string)watermark["fontFamily"] ?? "Arial", (string)watermark["fontSize"] ?? "12pt", (string)watermark["fontWeight"] ?? "normal", (string)watermark["color"] ?? "black",
-                    Number((double?)watermark["opacity"] ?? 1), SecurityElement.Escape((string)watermark["text"]).Replace("\n", " "));
-            File.WriteAllText(dest, svg.Append("</svg>").ToString());
+            File.WriteAllText(dest, svg.Append(SvgWatermarks(watermarks)).Append("</svg>").ToString());
         }
         else
         {
@@ -82,6 +79,15 @@ static class Pdf
             }
         }
         return Response.Data(new JObject());
+    }
+
+    // The text watermarks as SVG text, centred on the page.
+    public static string SvgWatermarks(IEnumerable<JObject> watermarks)
+    {
+        return string.Concat(watermarks.Where(w => (string)w["type"] == "text").Select(watermark => string.Format(
+            "<text x=\"50%\" y=\"50%\" text-anchor=\"middle\" font-family=\"{0}\" font-size=\"{1}\" font-weight=\"{2}\" fill=\"{3}\" opacity=\"{4}\">{5}</text>",
+            (string)watermark["fontFamily"] ?? "Arial", (string)watermark["fontSize"] ?? "12pt", (string)watermark["fontWeight"] ?? "normal", (string)watermark["color"] ?? "black",
+            Number((double?)watermark["opacity"] ?? 1), SecurityElement.Escape((string)watermark["text"]).Replace("\n", " "))));
     }
 
     static string Number(double value)

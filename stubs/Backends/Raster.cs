@@ -30,7 +30,7 @@ static class Raster
         return Image.FromStream(new MemoryStream(File.ReadAllBytes(path)));
     }
 
-    static int PageCount(Image image)
+    public static int PageCount(Image image)
     {
         try { return image.GetFrameCount(FrameDimension.Page); }
         catch (Exception) { return 1; }

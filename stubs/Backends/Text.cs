@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
@@ -101,9 +100,9 @@ static class Text
     static List<JObject> RasterPages(string path)
     {
         var pages = new List<JObject>();
-        using (var image = Image.FromFile(path))
+        using (var image = Raster.Load(path))
         {
-            int count = image.FrameDimensionsList.Contains(FrameDimension.Page.Guid) ? image.GetFrameCount(FrameDimension.Page) : 1;
+            int count = Raster.PageCount(image);
             for (int i = 0; i < count; i++)
             {
                 if (count > 1)
