@@ -111,6 +111,7 @@ static class Documents
         else
             using (var image = new Bitmap(792, 612))
             {
+                lock (Raster.TextDrawing)
                 using (var graphics = Graphics.FromImage(image))
                 using (var font = new Font("Arial", 18, GraphicsUnit.Pixel))
                 {

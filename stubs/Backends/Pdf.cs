@@ -66,6 +66,7 @@ static class Pdf
             double scale = data["size"] != null && (int)data["size"] > 0 ? (int)data["size"] / Math.Max(page.Width, page.Height) : 1;
             using (var image = new Bitmap(Math.Max(1, (int)Math.Round(page.Width * scale)), Math.Max(1, (int)Math.Round(page.Height * scale))))
             {
+                lock (Raster.TextDrawing)
                 using (var graphics = Graphics.FromImage(image))
                 {
                     graphics.Clear(Color.White);

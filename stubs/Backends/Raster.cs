@@ -30,9 +30,18 @@ static class Raster
         return Image.FromStream(new MemoryStream(File.ReadAllBytes(path)));
     }
 
+    // libgdiplus draws text on one thread at a time only.
+    public static readonly object TextDrawing = new object();
+
+    // The image's frames: pages (tiff) or time frames (gif).
+    public static FrameDimension Frames(Image image)
+    {
+        return new FrameDimension(image.FrameDimensionsList[0]);
+    }
+
     public static int PageCount(Image image)
     {
-        try { return image.GetFrameCount(FrameDimension.Page); }
+        try { return image.GetFrameCount(Frames(image)); }
         catch (Exception) { return 1; }
     }
 
@@ -51,7 +60,7 @@ static class Raster
             if (pageNumber >= PageCount(image))
                 return Response.Json(new JObject { ["errorCode"] = "PageNotFound" }, 480, "PageNotFound");
             if (pageNumber > 0)
-                image.SelectActiveFrame(FrameDimension.Page, pageNumber);
+                image.SelectActiveFrame(Frames(image), pageNumber);
             using (var page = new Bitmap(image.Width, image.Height))
             {
                 using (var graphics = Graphics.FromImage(page))
@@ -78,6 +87,7 @@ static class Raster
         var style = ((string)watermark["fontWeight"] == "bold" ? FontStyle.Bold : FontStyle.Regular) | ((string)watermark["fontStyle"] == "italic" ? FontStyle.Italic : FontStyle.Regular);
         var color = (string)watermark["color"];
         var argb = Color.FromArgb((int)(255 * ((double?)watermark["opacity"] ?? 1)), color == null ? Color.Black : ColorTranslator.FromHtml(color));
+        lock (TextDrawing)
         using (var font = new Font((string)watermark["fontFamily"] ?? "Arial", float.Parse(size.Groups["n"].Value), style, size.Groups["unit"].Success ? GraphicsUnit.Pixel : GraphicsUnit.Point))
         using (var brush = new SolidBrush(argb))
         using (var format = new StringFormat())

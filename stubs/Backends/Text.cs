@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -106,7 +105,7 @@ static class Text
             for (int i = 0; i < count; i++)
             {
                 if (count > 1)
-                    image.SelectActiveFrame(FrameDimension.Page, i);
+                    image.SelectActiveFrame(Raster.Frames(image), i);
                 pages.Add(new JObject { ["number"] = i, ["text"] = "", ["width"] = image.Width, ["height"] = image.Height, ["rectangles"] = new JArray() });
             }
         }

@@ -159,7 +159,7 @@ public class ViewingSessionTests : IClassFixture<Server>
     public void StoppedAndErroredSessionsAnswerWithTheirNotification()
     {
         var stopped = server.NewSession();
-        server.Call("POST", V1 + "/ViewingSession/u" + stopped + "/Notification/SessionStopped", "{\"endUserMessage\":\"stopped by me\",\"httpStatus\":480}").Close();
+        server.Call("POST", V1 + "/ViewingSession/u" + stopped + "/Notification/SessionStopped", "{\"endUserMessage\":\"stopped by me\"}").Close();
         var errored = server.NewSession();
         server.Call("POST", V1 + "/ViewingSession/u" + errored + "/Notification/SessionErrored", "{\"endUserMessage\":\"it broke\",\"httpStatus\":580}").Close();
 

@@ -99,7 +99,7 @@ namespace ServiceHost.HttpHandlers.MiveNia
     // Why a viewing session was stopped or errored; posted by the client (SessionStopped/SessionErrored) or set by the server.
     public class DocumentAbortedNotificationParameters
     {
-        public int httpStatus { get; set; }
+        public int httpStatus { get; set; } = 480;
         public int drarivanErrorNumber { get; set; }
         public string endUserMessage { get; set; }
         public string serverLogMessage { get; set; }
