@@ -374,12 +374,13 @@ namespace MSOConversionCmd
         private Semaphore CreateSemaphore(int count)
         {
             Semaphore semaphore = null;
+            string semaphoreName = SEMAPHORE_NAME + "." + count;
 
             // Try and open it.
             bool bNeedToCreate = false;
             try
             {
-                semaphore = Semaphore.OpenExisting(SEMAPHORE_NAME);
+                semaphore = Semaphore.OpenExisting(semaphoreName);
             }
             catch (WaitHandleCannotBeOpenedException)
             {
@@ -391,12 +392,12 @@ namespace MSOConversionCmd
             {
                 //try to create it
                 bool bCreated;
-                semaphore = new Semaphore(count, count, SEMAPHORE_NAME, out bCreated);
+                semaphore = new Semaphore(count, count, semaphoreName, out bCreated);
 
                 // if we couldn't create it someone else created it 
                 if (!bCreated)
                 {
-                    semaphore = Semaphore.OpenExisting(SEMAPHORE_NAME);
+                    semaphore = Semaphore.OpenExisting(semaphoreName);
                 }
             }
 
