@@ -187,6 +187,10 @@ namespace Service.Domain.ConversionTasks
 							viewingSessionPropertiesRepository.ErrorViewingSession(viewingSession_.Id, err);
 							viewingSession_.ReportError("DocumentRequiresAPassword", 100);
 						}
+						else if (pageCountTask.IsFaulted)
+						{
+							TaskHelper.ReportConvertError(viewingSession_, ex);
+						}
 					}
 					catch (Exception subEx)
 					{
