@@ -49,7 +49,9 @@ namespace Service.Domain
             {
                 if (serviceConfigurationsCache.TryGetValue(serviceName, out retVal))
                 {
-                    var cacheItemAge = (DateTime.UtcNow - retVal.RegistrationInformation.TimeStamp).TotalMilliseconds;
+                    var cacheItemAge = retVal.RegistrationInformation == null
+                        ? double.MaxValue
+                        : (DateTime.UtcNow - retVal.RegistrationInformation.TimeStamp).TotalMilliseconds;
                     Logger.Debug("`{0}` service cache configuration recycled {1} ms ago", serviceName, cacheItemAge);
 
                     if (cacheItemAge > configurationRefreshDurationMs)
