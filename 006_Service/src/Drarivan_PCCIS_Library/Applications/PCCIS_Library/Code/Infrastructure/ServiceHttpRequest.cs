@@ -294,7 +294,17 @@ namespace Service.Domain
                 }
                 using (var token = new CancellationTokenSource(TimeSpan.FromMilliseconds(timeoutMilliseconds)))
                 {
-                    var response = RequestUtil.GetInternalHttpClient().Send(request, completionOption, token.Token);
+                    HttpResponseMessage response;
+                    try
+                    {
+                        response = RequestUtil.GetInternalHttpClient().Send(request, completionOption, token.Token);
+                    }
+                    catch
+                    {
+                        // Keep the content alive so that a retry can send it again.
+                        request.Content = null;
+                        throw;
+                    }
 
                     // Don't end the response here (in a finally block) for the Stream requests - NLog requires the logging scope to be active while we are 
                     // streaming the response.
