@@ -84,7 +84,8 @@ namespace Service.Domain
             if (responseObject["errorCode"] != null)
             {
                 // The entire request errored out.
-                RemoveFields(responseObject, new String[] { "errorCode", "errorDetails" });
+                responseObject.Remove("errorCode");
+                responseObject.Remove("errorDetails");
 
                 if (responseObject["pages"] == null)
                 {
