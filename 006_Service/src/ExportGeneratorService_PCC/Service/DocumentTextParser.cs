@@ -203,7 +203,11 @@ namespace Service.Infrastructure
                 {
                     curlyBracesCount++;
                 }
-                else if (json[index] == '"' && json[index - 1] != '\\')
+                else if (json[index] == '\\' && inQuotes && index + 1 < json.Length)
+                {
+                    index++;
+                }
+                else if (json[index] == '"')
                 {
                     inQuotes = !inQuotes;
                 }
@@ -232,7 +236,11 @@ namespace Service.Infrastructure
                     break;
                 }
 
-                if (json[index] == '"' && json[index - 1] != '\\')
+                if (json[index] == '\\' && index + 1 < json.Length)
+                {
+                    index++;
+                }
+                else if (json[index] == '"')
                 {
                     endIndex = index - 1;
                     index++;   // pas quote
