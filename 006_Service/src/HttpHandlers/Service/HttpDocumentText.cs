@@ -116,7 +116,8 @@ class HttpDocumentText : PccHandler
 					}
 
 					// VerifySessionIsValid() will report invalid status code to the browser in case the document is in aborted due to error state
-					VerifySessionIsValid(logger, viewingSession, context);
+					if (VerifySessionIsValid(logger, viewingSession, context))
+						return;
 				}
 				catch (Exception ex)
 				{
