@@ -99,8 +99,13 @@ namespace MiveNia
                 {
                     File.Move(intermediateFileNameTemp, intermediateFileNameFinal);
                 }
-                catch (IOException)
+                catch (IOException ex)
                 {
+                    if (ex is FileNotFoundException && !File.Exists(intermediateFileNameFinal))
+                    {
+                        throw;
+                    }
+
                     logger.Info("Output already created by another request. Removing temp file: {0}", intermediateFileNameTemp);
 
                     if (File.Exists(intermediateFileNameTemp))
