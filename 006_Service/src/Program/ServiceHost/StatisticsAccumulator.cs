@@ -59,7 +59,7 @@ internal class StatisticsAccumulator
       minimumSample = otherAccumulator.minimumSample;
       maximumSample = otherAccumulator.maximumSample;
     }
-    else
+    else if (otherAccumulator.countOfSamples > 0)
     {
       minimumSample = Math.Min(minimumSample, otherAccumulator.minimumSample);
       maximumSample = Math.Max(maximumSample, otherAccumulator.maximumSample);
