@@ -184,10 +184,10 @@ namespace Service.Domain
                 var sourceFileDocument = this.GetDocument();
                 string documentFileId = this.documentFileRepository.GetDocumentFileId(sourceFileDocument);
 
-                int lifetimeInMinutes = this.creationProperties.minSecondsAvailable;
+                int lifetimeInMinutes = this.GetCreationProperties().minSecondsAvailable;
                 var notBeforeUtc = (long)(DateTime.UtcNow - new DateTime(2013, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds + applicationConfig.InternalOperationTimeout;
 
-                var completeSearchContext = serviceLocator.PccTextService.CreateSearchContext(documentFileId, this.creationProperties, notBeforeUtc);
+                var completeSearchContext = serviceLocator.PccTextService.CreateSearchContext(documentFileId, this.GetCreationProperties(), notBeforeUtc);
 
                 this.documentSearchContextRepository.WriteSearchContext(viewingSessionContext, completeSearchContext);
             }
@@ -288,7 +288,7 @@ namespace Service.Domain
         {
             try
             {
-                int durationInMinutes = this.creationProperties.minSecondsAvailable;
+                int durationInMinutes = this.GetCreationProperties().minSecondsAvailable;
                 var notBeforeUtc = (long)(DateTime.UtcNow - new DateTime(2013, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds + applicationConfig.InternalOperationTimeout;
 
                 string contextId = string.Empty;
@@ -695,7 +695,18 @@ namespace Service.Domain
         }
 
         public void SetPageRequested(int pageNumber) { this.requestedPages.Add(pageNumber); }
-        public void UnsetPageRequested(int pageNumber) { this.requestedPages.TryTake(out pageNumber); }
+        public void UnsetPageRequested(int pageNumber)
+        {
+            lock (this.requestedPages)
+            {
+                var taken = new List<int>();
+                int item;
+                while (this.requestedPages.TryTake(out item) && item != pageNumber)
+                    taken.Add(item);
+                foreach (var t in taken)
+                    this.requestedPages.Add(t);
+            }
+        }
         public bool HasPageBeenRequested(int pageNumber) { return this.requestedPages.Contains(pageNumber); }
 
         public RestrictionProperties GetRestrictionProperties()
