@@ -85,6 +85,7 @@ namespace Service.Domain.ConversionTasks
                     catch (Exception ex)
                     {
                         logger.Error(ex, "ECS conversion task failed");
+                        TaskHelper.ReportDocumentConvertError(viewingSession, ex);
                     }
                     finally
                     {
