@@ -8,8 +8,8 @@ namespace Service.Domain
         {
             bool isNumeric = (value is uint || value is int || value is float || value is double);
 
-            if (isNumeric || value.StartsWith("{")
-               || value.StartsWith("[")) // numbers, JSON objects and arrays are written without quotes
+            if (isNumeric || (value is string && (value.StartsWith("{")
+               || value.StartsWith("[")))) // numbers, JSON objects and arrays are written without quotes
             {
                 return string.Format("\"{0}\":{1}", name, value);
             }
