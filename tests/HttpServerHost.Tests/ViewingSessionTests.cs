@@ -61,6 +61,9 @@ public class ViewingSessionTests : IClassFixture<Server>
         }
         AssertStatus(480, "InvalidInput", server.Call("POST", V1 + "/ViewingSession", "{\"serverSideSearch\":\"maybe\"}"));
         AssertStatus(480, "InputNotSupportedWithServerCachingEnabled", server.Call("POST", V1 + "/ViewingSession", "{\"minSecondsAvailable\":60}"));
+        using (var response = server.Call("POST", V1 + "/ViewingSession", "{\"watermarks\":[{\"type\":\"Text\",\"text\":\"x\",\"src\":\"a.png\"}]}"))
+            Assert.Equal("Unsupported property 'src' when 'type' equals 'text'", response.StatusDescription);
+        Assert.NotNull(server.NewSession("{\"watermarks\":[{\"text\":\"x\"}]}"));
     }
 
     [Fact]

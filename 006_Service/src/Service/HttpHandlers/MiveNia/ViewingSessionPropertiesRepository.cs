@@ -305,7 +305,7 @@ namespace ServiceHost.HttpHandlers.MiveNia
 
         private void validateDependentValueIsSet(String parentTestValue, String parentValue, String dependentTestValue, string parentParamName, string dependentParamName)
         {
-            if (parentTestValue.Equals(parentValue) && String.IsNullOrEmpty(dependentTestValue))
+            if (String.Equals(parentTestValue, parentValue, StringComparison.OrdinalIgnoreCase) && String.IsNullOrEmpty(dependentTestValue))
             {
                 throw new EndUserException("Missing required property '" + dependentParamName + "' when '" + parentParamName + "' equals '" + parentValue + "'");
             }
@@ -313,7 +313,7 @@ namespace ServiceHost.HttpHandlers.MiveNia
 
         private void validateDependentValueIsNotSet(String parentTestValue, String parentValue, String dependentTestValue, string parentParamName, string dependentParamName)
         {
-            if (parentTestValue.Equals(parentValue) && !String.IsNullOrEmpty(dependentTestValue))
+            if (String.Equals(parentTestValue, parentValue, StringComparison.OrdinalIgnoreCase) && !String.IsNullOrEmpty(dependentTestValue))
             {
                 throw new EndUserException("Unsupported property '" + dependentParamName + "' when '" + parentParamName + "' equals '" + parentValue + "'");
             }
@@ -321,7 +321,7 @@ namespace ServiceHost.HttpHandlers.MiveNia
 
         private void validateDependentValueIsNotSet(String parentTestValue, String parentValue, double dependentTestValue, string parentParamName, string dependentParamName)
         {
-            if (parentTestValue.Equals(parentValue) && dependentTestValue != 0.0)
+            if (String.Equals(parentTestValue, parentValue, StringComparison.OrdinalIgnoreCase) && dependentTestValue != 0.0)
             {
                 throw new EndUserException("Unsupported property '" + dependentParamName + "' when '" + parentParamName + "' equals '" + parentValue + "'");
             }
