@@ -79,9 +79,9 @@ namespace Service.Infrastructure
                             String widthValue = reader.GetAttribute ("width");
 
                             // Along with expected numeric values, we have also seen PX and PT...ignore them
-                            if (widthValue.ToLower().EndsWith("pt"))
+                            if (widthValue.ToLower().EndsWith("pt") || widthValue.ToLower().EndsWith("px"))
                             {
-                                widthValue = widthValue.Remove (widthValue.LastIndexOf ("pt"));
+                                widthValue = widthValue.Remove (widthValue.Length - 2);
                             }
                             
                             double width;
@@ -92,9 +92,9 @@ namespace Service.Infrastructure
                             String heightValue = reader.GetAttribute ("height");
 
                             // Along with expected numeric values, we have also seen PX and PT...ignore them
-                            if (heightValue.ToLower().EndsWith("pt"))
+                            if (heightValue.ToLower().EndsWith("pt") || heightValue.ToLower().EndsWith("px"))
                             {
-                                heightValue = heightValue.Remove (heightValue.LastIndexOf ("pt"));
+                                heightValue = heightValue.Remove (heightValue.Length - 2);
                             }
 
                             double height;
