@@ -367,7 +367,7 @@ namespace MiveNia
 						string dispositionTrimmed = disposition.Trim();
 						if (dispositionTrimmed.StartsWith("filename", StringComparison.InvariantCultureIgnoreCase))
 						{
-							for (int i = dispositionTrimmed.LastIndexOf(".") + 1; i < dispositionTrimmed.Length; i++)
+							for (int i = dispositionTrimmed.LastIndexOf(".") < 0 ? dispositionTrimmed.Length : dispositionTrimmed.LastIndexOf(".") + 1; i < dispositionTrimmed.Length; i++)
 							{
 								if (dispositionTrimmed[i] == '"')
 								{
