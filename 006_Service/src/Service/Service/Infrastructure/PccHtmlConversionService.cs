@@ -144,7 +144,8 @@ namespace MiveNia
                 using (var t = PccHandler.Kernel.Get<IStatisticsTimer>())
                 {
                     t.Begin("Time|HtmlConversionService|WholeDocument|" + requestedFileType);
-                    var destinationTempFileName = GetIntermediateDocumentTempFileName(document, viewingSessionProperties, requestedFileType, requestedContentType);
+                    var sharedTempFileName = GetIntermediateDocumentTempFileName(document, viewingSessionProperties, requestedFileType, requestedContentType);
+                    var destinationTempFileName = Path.Combine(Path.GetDirectoryName(sharedTempFileName), Guid.NewGuid().ToString("N") + "_" + Path.GetFileName(sharedTempFileName));
                     var requestObject = new HtmlConversionConvertRequest
                     {
                         data = new HtmlConversionConvertRequestData
