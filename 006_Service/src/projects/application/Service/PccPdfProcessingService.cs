@@ -210,6 +210,10 @@ namespace MiveNia
 					catch (WebException ex)
 					{
 						var response = ex.Response as HttpWebResponse;
+						if (response == null)
+						{
+							throw;
+						}
 						if (HttpStatusCode.RequestTimeout == response.StatusCode)
 						{
 							logger.Info("PDFPS failed to open document due to missing or invalid password");
@@ -268,6 +272,10 @@ namespace MiveNia
                     catch (WebException ex)
                     {
                         var response = ex.Response as HttpWebResponse;
+                        if (response == null)
+                        {
+                            throw;
+                        }
                         if (HttpStatusCode.RequestTimeout == response.StatusCode)
                         {
                             logger.Info("PDFPS failed to open document due to missing or invalid password");
