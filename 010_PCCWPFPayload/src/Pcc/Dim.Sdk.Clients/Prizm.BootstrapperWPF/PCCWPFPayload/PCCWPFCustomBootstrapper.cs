@@ -156,7 +156,7 @@ namespace PCCWPFBootstrapper
             {
                 failureReason = pathFailureCheckMessage;
             }
-            else
+            else if (launchAction != LaunchAction.Uninstall)
             {
                 string dotnetSharedPath = @"C:\Program Files\dotnet\shared\Microsoft.NETCore.App";
                 string dotnetRuntimePath = @"C:\Program Files\dotnet\dotnet.exe";
