@@ -189,6 +189,7 @@ namespace A {
 
                         this.Log.Warn(MD.B(22226), processIds.Count);
                         this.CloseProcesses(processIds);
+                        this.application = null;
                     } catch (COMException ex) {
                         if (global::A.A.IsMultiUserMode) {
                             throw;
@@ -213,6 +214,7 @@ namespace A {
 
                         this.Log.Warn(MD.B(22499), processIds.Count);
                         this.CloseProcesses(processIds);
+                        this.application = null;
                     } catch (AbandonedMutexException ex) {
                         this.Log.Warn(ex.Message);
                     } finally {
