@@ -410,11 +410,11 @@ namespace MsOfficeConverter.Spreadsheets
 			var newWorksheets = newWorkbook.Sheets;
 
 			var sheet = (Excel.Worksheet)newWorksheets[1];
-			sheet.Name = "<MissingName_" + DateTime.Now.ToBinary();
+			sheet.Name = "<MissingName_" + DateTime.Now.Ticks.ToString("X");
 
 			var fileName = System.IO.Path.GetFileName(workbook.FullName);
-			var extern1 = "[" + fileName + "]";
-			var extern2 = "'[" + fileName + "]";
+			var extern1 = "=[" + fileName + "]";
+			var extern2 = "='[" + fileName + "]";
 
 			int sheetIndex = 0;
 
