@@ -150,7 +150,7 @@ namespace A
 				catch (Exception ex)
 				{
 					Log.Info(MD.B(28625),
-					    msg);
+					    BlindedString);
 					msg = new RootResponse(new ErrorResponse(ex.Message, ex.StackTrace)).Serialize();
 					Log.Error(ex, MD.B(28674),
 						msg);
