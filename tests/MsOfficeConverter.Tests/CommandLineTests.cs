@@ -76,6 +76,7 @@ namespace MsOfficeConverter.Tests
                 var read = (RenderOptions)load.Invoke(null, null);
                 Assert.False(read.ExcelPagination);
                 Assert.Equal(30.5, read.ExcelPageWidthMax);
+                Assert.Equal(11.0, read.ExcelPageWidthMin);
                 Assert.Equal(RenderOptions.ExcelGridlinesRenderMode.Hide, read.ExcelRenderGridlines);
                 Assert.Equal(RenderOptions.WordRenderCommentsMode.Hide, read.WordRenderComments);
                 Assert.True(read.PowerPointRenderHiddenSlides);

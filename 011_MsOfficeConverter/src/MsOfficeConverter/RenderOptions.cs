@@ -244,6 +244,12 @@ namespace MsOfficeConverter
             return (RenderOptions)serializer.ReadObject(jsonStream);
         }
 
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            Reset();
+        }
+
         /// <summary>
         /// Method to serialize the object into JSON string
         /// </summary>
