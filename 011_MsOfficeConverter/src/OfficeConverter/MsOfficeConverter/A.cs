@@ -506,6 +506,7 @@ namespace A
             Log.Info(MD.B(3760), dstFile, format, stopwatch.ElapsedMilliseconds, length);
             Log.Debug(MD.B(3883));
             CloseOfficeDocument();
+            externalHyperlinksDisabled = false;
             OpenWithRetry(openedFilePath, openedPassword);
         }
 
