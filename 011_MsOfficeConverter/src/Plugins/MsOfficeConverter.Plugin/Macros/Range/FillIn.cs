@@ -165,13 +165,16 @@ namespace MsOfficeConverter
                                     float wo = shape.Width;
                                     float h0 = shape.Height;
                                     shape.LockAspectRatio = global::Microsoft.Office.Core.MsoTriState.msoFalse;
-                                    float fRatio = (fWidth - fLeft) / shape.Width;
-                                    shape.ScaleWidth(fRatio,
-                                        global::Microsoft.Office.Core.MsoTriState.msoFalse,
-                                        global::Microsoft.Office.Core.MsoScaleFrom.msoScaleFromTopLeft);
-                                    shape.ScaleHeight(fRatio,
-                                        global::Microsoft.Office.Core.MsoTriState.msoFalse,
-                                        global::Microsoft.Office.Core.MsoScaleFrom.msoScaleFromTopLeft);
+                                    float fRatio = Math.Min((fWidth - fLeft) / shape.Width, (fHeight - shape.Top) / shape.Height);
+                                    if (fRatio > 0 && fRatio < 1)
+                                    {
+                                        shape.ScaleWidth(fRatio,
+                                            global::Microsoft.Office.Core.MsoTriState.msoFalse,
+                                            global::Microsoft.Office.Core.MsoScaleFrom.msoScaleFromTopLeft);
+                                        shape.ScaleHeight(fRatio,
+                                            global::Microsoft.Office.Core.MsoTriState.msoFalse,
+                                            global::Microsoft.Office.Core.MsoScaleFrom.msoScaleFromTopLeft);
+                                    }
 
                                     logger.Debug(global::A.MD.B(34289), shape.Type, wo, h0, fRatio, shape.Width, shape.Height, fWidth, fHeight);
                                 }
