@@ -51,7 +51,8 @@ namespace MiveNia
             {
                 statisticsTimer.Begin("Time|EmailConversionService|WholeDocument|" + requestedFileType);
 
-                string intermediateFileNameTemp = GetIntermediateDocumentTempFileName(document, viewingSessionProperties, requestedFileType, requestedContentType);
+                string sharedTempFileName = GetIntermediateDocumentTempFileName(document, viewingSessionProperties, requestedFileType, requestedContentType);
+                string intermediateFileNameTemp = Path.Combine(Path.GetDirectoryName(sharedTempFileName), Guid.NewGuid().ToString("N") + "_" + Path.GetFileName(sharedTempFileName));
                 EmailConversionConvertRequest request = new EmailConversionConvertRequest()
                 {
                     data = new EmailConversionConvertRequestData()
