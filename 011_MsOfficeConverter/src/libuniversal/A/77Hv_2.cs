@@ -66,14 +66,14 @@ namespace A {
         };
 
         public static PaperSizeEstimate Calculate(Excel.Worksheet sheet,
-              Double originalSheetWidthInPt, Double originalSheetHeightInPt,
-              Double fitProportionWidth, Double fitProportionHeight,
+              Double pageWidthMin, Double pageHeightMin,
+              Double pageWidthMax, Double pageHeightMax,
               Logger log) {
-            if(sheet == null || fitProportionWidth <= 0 || fitProportionHeight <= 0) {
+            if(sheet == null || pageWidthMax <= 0 || pageHeightMax <= 0) {
                 return null;
             }
             try {
-                Limits limits = new Limits(originalSheetWidthInPt, originalSheetHeightInPt, fitProportionWidth, fitProportionHeight);
+                Limits limits = new Limits(pageWidthMin, pageHeightMin, pageWidthMax, pageHeightMax);
                 double rawWidth, rawHeight;
                 EstimateRawSheetSize(sheet, out rawWidth, out rawHeight);
                 AdjustRawSheetSizeDueToShapes(sheet, ref rawWidth, ref rawHeight);
