@@ -1,9 +1,9 @@
 namespace Service.Infrastructure
 {
     // The {"data": ...} envelope of the requests to the back-end services.
-    class d<T>
+    class DataEnvelope<T>
     {
-        public d(T data)
+        public DataEnvelope(T data)
         {
             this.data = data;
         }

@@ -68,7 +68,7 @@ namespace Service.Infrastructure
                 {
                     try
                     {
-                        var json = JsonConvert.SerializeObject(new d<List<Report>> (reportsForSync));
+                        var json = JsonConvert.SerializeObject(new DataEnvelope<List<Report>> (reportsForSync));
                         logger.Trace("Reporting metrics: " + json);
                         licenseService.ReportData(json);
                         reportsForSync.Clear();
