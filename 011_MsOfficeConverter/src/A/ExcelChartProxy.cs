@@ -55,7 +55,7 @@ namespace A
         public override IExcelShapes GetShapes()
         {
             DisposedThrow();
-            return new JB(this.chart.Shapes);
+            return new ExcelShapes(this.chart.Shapes);
         }
 
         public override int ApplyOptions(RenderOptions options, bool isCsv, Logger log)

@@ -114,7 +114,7 @@ namespace A
             IExcelWorksheet performPagination1;
             try
             {
-                performPagination1 = (IExcelWorksheet)new LB((ExcelIOP.Worksheet)this.Sheets.Add(Missing.Value, obj, Missing.Value, ExcelIOP.XlSheetType.xlWorksheet));
+                performPagination1 = (IExcelWorksheet)new ExcelWorksheet((ExcelIOP.Worksheet)this.Sheets.Add(Missing.Value, obj, Missing.Value, ExcelIOP.XlSheetType.xlWorksheet));
             }
             finally
             {
@@ -149,7 +149,7 @@ namespace A
         {
             ExcelIOP.Worksheet worksheet = sheet as ExcelIOP.Worksheet;
             if (worksheet != null)
-                return (IExcelSheet)new LB(worksheet);
+                return (IExcelSheet)new ExcelWorksheet(worksheet);
             ExcelIOP.Chart chart = sheet as ExcelIOP.Chart;
             if (chart != null)
                 return (IExcelSheet)new ExcelChartProxy(chart);

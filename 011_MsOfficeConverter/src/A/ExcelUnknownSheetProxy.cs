@@ -44,7 +44,7 @@ namespace A
         public override IExcelShapes GetShapes()
         {
             DisposedThrow();
-            return new JB(null);
+            return new ExcelShapes(null);
         }
 
         public override int ApplyOptions(RenderOptions options, bool isCsv, Logger log)

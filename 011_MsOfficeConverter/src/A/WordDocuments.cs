@@ -93,7 +93,7 @@ namespace A
                     throw new Exception(MD.B(18472));
                 }
 
-                result = new GC(document, this.log);
+                result = new WordDocument(document, this.log);
             }
             catch (COMException ex)
             {

@@ -9,10 +9,10 @@ namespace A
 {
     class WordRevision : Disposable, IWordRevision
     {
-        private readonly GC.FC settings;
+        private readonly WordDocument.MarkupLayout settings;
         private Word.Revision revision;
 
-        internal WordRevision(Word.Revision revision, GC.FC settings)
+        internal WordRevision(Word.Revision revision, WordDocument.MarkupLayout settings)
         {
             if (settings != null)
             {

@@ -10,12 +10,12 @@ namespace A
 {
     internal class WordRevisions : Disposable, IWordRevisions
     {
-        private readonly GC.FC settings;
+        private readonly WordDocument.MarkupLayout settings;
         private Word.Revisions revisions;
         private IEnumerator enumerator;
         private int currentIndex;
 
-        internal WordRevisions(Word.Revisions revisions, GC.FC settings)
+        internal WordRevisions(Word.Revisions revisions, WordDocument.MarkupLayout settings)
         {
             this.settings = settings;
 

@@ -116,8 +116,8 @@ namespace MsOfficeConverter
             DisposedThrow();
             Document compared =
             app.CompareDocuments(
-            ((global::A.GC)(object)docOrig).YE,
-            ((global::A.GC)(object)docRev).YE,
+            ((global::A.WordDocument)(object)docOrig).YE,
+            ((global::A.WordDocument)(object)docRev).YE,
             WdCompareDestination.wdCompareDestinationNew,
             WdGranularity.wdGranularityWordLevel,
             true,
@@ -132,7 +132,7 @@ namespace MsOfficeConverter
             true,
             "PERCIVE",
             true);
-            return new global::A.GC(compared, log);
+            return new global::A.WordDocument(compared, log);
         }
 
         public void Quit()

@@ -158,7 +158,7 @@ namespace MsOfficeConverter.A {
             if(workbooks == null) {
                 throw new Exception("Cannot get workbooks collection (Excel is corrupted maybe).");
             }
-            return new NB(workbooks, __log);
+            return new ExcelWorkbooks(workbooks, __log);
         }
 
         protected override void Dispose(bool disposing) {

@@ -7,11 +7,11 @@ using MsOfficeConverter.Interfaces;
 
 namespace A
 {
-    internal class JB : Disposable, MsOfficeConverter.Interfaces.IExcelShapes
+    internal class ExcelShapes : Disposable, MsOfficeConverter.Interfaces.IExcelShapes
     {
         private Shapes shapes;
 
-        internal JB(Shapes shapes)
+        internal ExcelShapes(Shapes shapes)
         {
             this.shapes = shapes;
         }
@@ -41,7 +41,7 @@ namespace A
             {
                 foreach (Shape shape in this.shapes)
                 {
-                    yield return new HB(shape);
+                    yield return new ExcelShape(shape);
                 }
             }
         }

@@ -7,13 +7,13 @@ using MsOfficeConverter.Logging;
 
 namespace A
 {
-    internal class MB : Disposable, MsOfficeConverter.Interfaces.IExcelWorkbook
+    internal class ExcelWorkbook : Disposable, MsOfficeConverter.Interfaces.IExcelWorkbook
     {
         private Workbook workbook;
         private bool hasPassword;
         private readonly Logger logger;
 
-        internal MB(Workbook workbook, Logger logger)
+        internal ExcelWorkbook(Workbook workbook, Logger logger)
         {
             this.workbook = workbook;
             this.HasPassword = workbook.HasPassword;
@@ -81,7 +81,7 @@ namespace A
         public IExcelWorksheets GetWorksheets()
         {
             DisposedThrow();
-            return new PB(workbook.Worksheets);
+            return new ExcelWorksheets(workbook.Worksheets);
         }
 
         public IExcelCharts GetCharts()

@@ -5,9 +5,9 @@ using MsOfficeConverter.Interfaces;
 
 namespace A
 {
-    internal class PB : ExcelSheetsProxy, MsOfficeConverter.Interfaces.IExcelWorksheets
+    internal class ExcelWorksheets : ExcelSheetsProxy, MsOfficeConverter.Interfaces.IExcelWorksheets
     {
-        internal PB(Sheets sheets) : base(sheets) { }
+        internal ExcelWorksheets(Sheets sheets) : base(sheets) { }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
@@ -22,7 +22,7 @@ namespace A
             {
                 foreach (Worksheet worksheet in sheets)
                 {
-                    yield return new LB(worksheet);
+                    yield return new ExcelWorksheet(worksheet);
                 }
             }
         }

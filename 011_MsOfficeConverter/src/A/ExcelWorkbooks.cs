@@ -8,12 +8,12 @@ using MsOfficeConverter.Logging;
 
 namespace A
 {
-    internal class NB : Disposable, MsOfficeConverter.Interfaces.IExcelWorkbooks
+    internal class ExcelWorkbooks : Disposable, MsOfficeConverter.Interfaces.IExcelWorkbooks
     {
         private Workbooks workbooks;
         private readonly Logger logger;
 
-        internal NB(Workbooks workbooks, Logger logger)
+        internal ExcelWorkbooks(Workbooks workbooks, Logger logger)
         {
             this.workbooks = workbooks;
             this.logger = logger;
@@ -54,7 +54,7 @@ namespace A
                 {
                     throw new Exception(MD.B(13744));
                 }
-                return new MB(workbook, logger);
+                return new ExcelWorkbook(workbook, logger);
             }
             catch (COMException x)
             {

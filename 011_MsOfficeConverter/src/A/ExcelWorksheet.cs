@@ -8,11 +8,11 @@ using MsOfficeConverter.Logging;
 
 namespace A
 {
-    internal class LB : MsOfficeConverter.A.ExcelSheet, MsOfficeConverter.Interfaces.IExcelWorksheet
+    internal class ExcelWorksheet : MsOfficeConverter.A.ExcelSheet, MsOfficeConverter.Interfaces.IExcelWorksheet
     {
         private readonly Worksheet worksheet;
 
-        internal LB(Worksheet worksheet) : base(worksheet, worksheet.Index, worksheet.Name)
+        internal ExcelWorksheet(Worksheet worksheet) : base(worksheet, worksheet.Index, worksheet.Name)
         {
             this.worksheet = worksheet;
         }
@@ -53,7 +53,7 @@ namespace A
         public override IExcelShapes GetShapes()
         {
             DisposedThrow();
-            return new JB(this.worksheet.Shapes);
+            return new ExcelShapes(this.worksheet.Shapes);
         }
 
         public override int ApplyOptions(RenderOptions options, bool isCsv, Logger log)

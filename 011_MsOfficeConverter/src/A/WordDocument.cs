@@ -12,13 +12,13 @@ using System.Runtime.InteropServices;
 
 namespace A
 {
-    internal class GC : Disposable, IWordDocument, IOfficeDocument, IDisposable
+    internal class WordDocument : Disposable, IWordDocument, IOfficeDocument, IDisposable
     {
         private readonly Logger logger;
 
         private Document document;
 
-        private GC.FC markupLayout;
+        private WordDocument.MarkupLayout markupLayout;
 
         private static readonly HashSet<WdFieldType> lockableFieldTypes;
 
@@ -55,7 +55,7 @@ namespace A
             }
         }
 
-        internal GC(Document document, Logger logger)
+        internal WordDocument(Document document, Logger logger)
         {
             this.document = document;
             this.HasPassword = document.HasPassword;
@@ -82,7 +82,7 @@ namespace A
         public void ExportToPdf(string dstFile, int pageNumber, ConvertOptions options)
         {
             base.DisposedThrow();
-            GC.ExportPdf(this.document, dstFile, pageNumber, options);
+            WordDocument.ExportPdf(this.document, dstFile, pageNumber, options);
         }
 
         public void SaveAs(string filename, OutputFileFormat outFormat)
@@ -144,7 +144,7 @@ namespace A
         public void HideFieldCodes()
         {
             base.DisposedThrow();
-            if (GC.fieldCodesHidden)
+            if (WordDocument.fieldCodesHidden)
             {
                 return;
             }
@@ -158,7 +158,7 @@ namespace A
                     try
                     {
                         view.ShowFieldCodes = false;
-                        GC.fieldCodesHidden = true;
+                        WordDocument.fieldCodesHidden = true;
                         this.logger.Debug(MD.B(16205), new object[0]);
                     }
                     finally
@@ -205,7 +205,7 @@ namespace A
                             try
                             {
                                 WdFieldType type = field.Type;
-                                if (GC.lockableFieldTypes.Contains(type))
+                                if (WordDocument.lockableFieldTypes.Contains(type))
                                 {
                                     field.Locked = true;
                                     lockedCount = lockedCount + 1;
@@ -242,8 +242,8 @@ namespace A
             base.DisposedThrow();
             int adjusted = 0;
             int failed = 0;
-            GC.AdjustShapes(this.document.Shapes, ref adjusted, ref failed);
-            GC.AdjustInlineShapes(this.document.InlineShapes, ref adjusted, ref failed);
+            WordDocument.AdjustShapes(this.document.Shapes, ref adjusted, ref failed);
+            WordDocument.AdjustInlineShapes(this.document.InlineShapes, ref adjusted, ref failed);
             StoryRanges storyRanges = this.document.StoryRanges;
             try
             {
@@ -255,7 +255,7 @@ namespace A
                         Range range = (Range)enumerator.Current;
                         try
                         {
-                            GC.AdjustInlineShapes(range.InlineShapes, ref adjusted, ref failed);
+                            WordDocument.AdjustInlineShapes(range.InlineShapes, ref adjusted, ref failed);
                         }
                         finally
                         {
@@ -327,7 +327,7 @@ namespace A
                             {
                                 object replace = Missing.Value;
                                 shape.Select(ref replace);
-                                GC.NudgeBrightness(shape.PictureFormat);
+                                WordDocument.NudgeBrightness(shape.PictureFormat);
                                 adjusted = adjusted + 1;
                             }
                         }
@@ -361,7 +361,7 @@ namespace A
                             if (shape.Type == WdInlineShapeType.wdInlineShapePicture || shape.Type == WdInlineShapeType.wdInlineShapeEmbeddedOLEObject)
                             {
                                 shape.Select();
-                                GC.NudgeBrightness(shape.PictureFormat);
+                                WordDocument.NudgeBrightness(shape.PictureFormat);
                                 adjusted = adjusted + 1;
                             }
                         }
@@ -418,7 +418,7 @@ namespace A
                         view.MarkupMode = revMode1;
                         view.RevisionsMode = revMode1;
                     }
-                    GC.FC layout = new GC.FC();
+                    WordDocument.MarkupLayout layout = new WordDocument.MarkupLayout();
                     layout.R(this.document, view, this.logger);
                     this.markupLayout = layout;
                 }
@@ -577,7 +577,7 @@ namespace A
             return -total;
         }
 
-        static GC()
+        static WordDocument()
         {
             HashSet<WdFieldType> wdFieldTypes = new HashSet<WdFieldType>()
             {
@@ -592,10 +592,10 @@ namespace A
                 WdFieldType.wdFieldMergeField,
                 WdFieldType.wdFieldSequence
             };
-            GC.lockableFieldTypes = wdFieldTypes;
+            WordDocument.lockableFieldTypes = wdFieldTypes;
         }
 
-        internal class FC
+        internal class MarkupLayout
         {
             private const double UndefinedValue = 9999999;
 
@@ -745,7 +745,7 @@ namespace A
                 }
             }
 
-            public FC()
+            public MarkupLayout()
             {
             }
 
@@ -760,7 +760,7 @@ namespace A
                 {
                     return value;
                 }
-                return GC.FC.O(this.offsetX + value * this.PageScale);
+                return WordDocument.MarkupLayout.O(this.offsetX + value * this.PageScale);
             }
 
             public double Q(double value)
@@ -769,7 +769,7 @@ namespace A
                 {
                     return value;
                 }
-                return GC.FC.O(this.offsetY + value * this.PageScale);
+                return WordDocument.MarkupLayout.O(this.offsetY + value * this.PageScale);
             }
 
             public void R(Document document, View view, Logger logger)
@@ -812,9 +812,9 @@ namespace A
                 return true;
             }
 
-            public GC.FC T()
+            public WordDocument.MarkupLayout T()
             {
-                return new GC.FC()
+                return new WordDocument.MarkupLayout()
                 {
                     BalloonsOnRight = this.BalloonsOnRight,
                     BalloonWidthType = this.BalloonWidthType,
@@ -928,7 +928,7 @@ namespace A
                                     string str = Path.Combine(tempFilePath, guid.ToString(MD.B(5520)));
                                     try
                                     {
-                                        GC.ExportPdf(document, str, 1, new ConvertOptions());
+                                        WordDocument.ExportPdf(document, str, 1, new ConvertOptions());
                                     }
                                     finally
                                     {
@@ -949,7 +949,7 @@ namespace A
                                             logger.Debug(MD.B(17452), new object[0]);
                                             try
                                             {
-                                                GC.ExportPdf(document, str, pageCount, new ConvertOptions());
+                                                WordDocument.ExportPdf(document, str, pageCount, new ConvertOptions());
                                             }
                                             finally
                                             {

@@ -6,12 +6,12 @@ using MsOfficeConverter.Interfaces;
 
 namespace A
 {
-    internal class HB : Disposable, MsOfficeConverter.Interfaces.IExcelShape
+    internal class ExcelShape : Disposable, MsOfficeConverter.Interfaces.IExcelShape
     {
         private const int Precision = 3;
         private Shape shape;
 
-        internal HB(Shape shape)
+        internal ExcelShape(Shape shape)
         {
             this.shape = shape;
         }
