@@ -47,7 +47,7 @@ namespace A
             }
         }
 
-        public Document YE
+        public Document InteropDocument
         {
             get
             {
@@ -419,7 +419,7 @@ namespace A
                         view.RevisionsMode = revMode1;
                     }
                     WordDocument.MarkupLayout layout = new WordDocument.MarkupLayout();
-                    layout.R(this.document, view, this.logger);
+                    layout.ReadFrom(this.document, view, this.logger);
                     this.markupLayout = layout;
                 }
                 finally
@@ -749,30 +749,30 @@ namespace A
             {
             }
 
-            public static double O(double value)
+            public static double RoundToQuarter(double value)
             {
                 return Math.Round(4 * value) / 4;
             }
 
-            public double P(double value)
+            public double ToPageX(double value)
             {
                 if (value < 0)
                 {
                     return value;
                 }
-                return WordDocument.MarkupLayout.O(this.offsetX + value * this.PageScale);
+                return WordDocument.MarkupLayout.RoundToQuarter(this.offsetX + value * this.PageScale);
             }
 
-            public double Q(double value)
+            public double ToPageY(double value)
             {
                 if (value < 0)
                 {
                     return value;
                 }
-                return WordDocument.MarkupLayout.O(this.offsetY + value * this.PageScale);
+                return WordDocument.MarkupLayout.RoundToQuarter(this.offsetY + value * this.PageScale);
             }
 
-            public void R(Document document, View view, Logger logger)
+            public void ReadFrom(Document document, View view, Logger logger)
             {
                 PageSetup pageSetup = document.PageSetup;
                 this.SetPageSetup(pageSetup.PageWidth, pageSetup.PageHeight, (double)pageSetup.LeftMargin, (double)pageSetup.RightMargin);
@@ -802,7 +802,7 @@ namespace A
                 }
             }
 
-            public bool S(double pageWidth, double pageHeight, double marginLeft, double marginRight, Logger logger)
+            public bool SetPage(double pageWidth, double pageHeight, double marginLeft, double marginRight, Logger logger)
             {
                 if (!this.SetPageSetup(pageWidth, pageHeight, marginLeft, marginRight))
                 {
@@ -812,7 +812,7 @@ namespace A
                 return true;
             }
 
-            public WordDocument.MarkupLayout T()
+            public WordDocument.MarkupLayout CopyBalloonSettings()
             {
                 return new WordDocument.MarkupLayout()
                 {

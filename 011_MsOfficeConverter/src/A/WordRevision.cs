@@ -16,7 +16,7 @@ namespace A
         {
             if (settings != null)
             {
-                this.settings = (settings.Mode == Word.WdRevisionsMode.wdInLineRevisions || settings.IsValidPageSetup) ? settings : settings.T();
+                this.settings = (settings.Mode == Word.WdRevisionsMode.wdInLineRevisions || settings.IsValidPageSetup) ? settings : settings.CopyBalloonSettings();
             }
 
             this.revision = revision;

@@ -72,7 +72,7 @@ namespace A
         }
 
         /// <summary>The extensions set for a format (setting "WordExtensions", ...), or null for the built-in list.</summary>
-        public static string[] P(OfficeFileFormat format)
+        public static string[] Extensions(OfficeFileFormat format)
         {
             string value = Get(format + "Extensions");
             return value == null ? null : value.ToLowerInvariant().Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries);

@@ -18,17 +18,17 @@ namespace MsOfficeConverter {
 
         static OfficeConverterFactory() {
             string[] extensions;
-            extensions = global::A.A.P(OfficeFileFormat.Word);
+            extensions = global::A.A.Extensions(OfficeFileFormat.Word);
             if (extensions != null) {
                 WordExtensions = extensions;
             }
 
-            extensions = global::A.A.P(OfficeFileFormat.Excel);
+            extensions = global::A.A.Extensions(OfficeFileFormat.Excel);
             if (extensions != null) {
                 ExcelExtensions = extensions;
             }
 
-            extensions = global::A.A.P(OfficeFileFormat.PowerPoint);
+            extensions = global::A.A.Extensions(OfficeFileFormat.PowerPoint);
             if (extensions != null) {
                 PowerPointExtensions = extensions;
             }

@@ -116,8 +116,8 @@ namespace MsOfficeConverter
             DisposedThrow();
             Document compared =
             app.CompareDocuments(
-            ((global::A.WordDocument)(object)docOrig).YE,
-            ((global::A.WordDocument)(object)docRev).YE,
+            ((global::A.WordDocument)(object)docOrig).InteropDocument,
+            ((global::A.WordDocument)(object)docRev).InteropDocument,
             WdCompareDestination.wdCompareDestinationNew,
             WdGranularity.wdGranularityWordLevel,
             true,
