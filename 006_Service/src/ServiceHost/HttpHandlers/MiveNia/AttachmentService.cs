@@ -136,13 +136,13 @@ namespace ServiceHost.HttpHandlers.MiveNia
 							newAttachments.attachments.Add(attachment);
 						}
 
-						// Cache the attachment list for future viewing sessions and mark processing as complete.
-						attachmentRepository.Write(rootViewingSession.Id, newAttachments);
-
 						// Extract the container attachments, the container service returns the folder
 						// that holds the extracted files.
 						var extractedPath = attachmentContainerService.ExtractAttachments(documentFile,
 							rootViewingSession);
+
+						// Cache the attachment list for future viewing sessions and mark processing as complete.
+						attachmentRepository.Write(rootViewingSession.Id, newAttachments);
 
 						// Create a document for each attachment for each viewing session.
 						for (int i = 0; i < attachmentList.Length; ++i)
