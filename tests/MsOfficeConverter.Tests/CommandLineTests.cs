@@ -72,7 +72,7 @@ namespace MsOfficeConverter.Tests
                 Assert.True(missing.ExcelPagination);
                 Assert.Equal(22.0, missing.ExcelPageWidthMax);
 
-                File.WriteAllText("renderopt.bin", "{\"ExcelPagination\":false,\"ExcelPageWidthMax\":30.5,\"ExcelRenderGridlines\":2,\"WordRenderComments\":1,\"PowerPointRenderHiddenSlides\":true}");
+                File.WriteAllText("renderopt.bin", "{\"ExcelPagination\":false,\"ExcelPageWidthMax\":30.5,\"ExcelRenderGridlines\":2,\"WordRenderComments\":1,\"PowerPointRenderHiddenSlides\":true,\"WordTrackedChanges\":1}");
                 var read = (RenderOptions)load.Invoke(null, null);
                 Assert.False(read.ExcelPagination);
                 Assert.Equal(30.5, read.ExcelPageWidthMax);
@@ -80,6 +80,7 @@ namespace MsOfficeConverter.Tests
                 Assert.Equal(RenderOptions.ExcelGridlinesRenderMode.Hide, read.ExcelRenderGridlines);
                 Assert.Equal(RenderOptions.WordRenderCommentsMode.Hide, read.WordRenderComments);
                 Assert.True(read.PowerPointRenderHiddenSlides);
+                Assert.Equal(RenderOptions.WordTrackedChangesMode.AcceptAll, read.WordTrackedChanges);
 
                 File.WriteAllText("renderopt.bin", "not json");
                 Assert.True(((RenderOptions)load.Invoke(null, null)).ExcelPagination);

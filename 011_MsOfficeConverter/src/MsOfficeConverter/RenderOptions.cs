@@ -217,6 +217,7 @@ namespace MsOfficeConverter
         /// <summary>
         /// Render changes from DOCX file. A value of Preserve (default) preserves changes in the document, AcceptAll accepts all changes from DOCX file and RejectAll rejects all changes.
         /// </summary>
+        [DataMember(Name = "WordTrackedChanges", Order = 15)]
         public WordTrackedChangesMode WordTrackedChanges
         {
             get { return wordTrackedChanges; }
