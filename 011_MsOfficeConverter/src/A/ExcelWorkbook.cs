@@ -60,7 +60,7 @@ namespace A
         public void CheckSensitiveFieldsOnProtectedSheets(bool renderHeadersAndFooters)
         {
             DisposedThrow();
-            MsOfficeConverter.Spreadsheets.WorkbookPreprocessor.ProcessWorkbook(workbook, renderHeadersAndFooters, logger);
+            MsOfficeConverter.Spreadsheets.WorkbookPreprocessor.ProcessWorkbook(ref workbook, renderHeadersAndFooters, logger);
         }
 
         public IExcelSheet GetSheet(int index)

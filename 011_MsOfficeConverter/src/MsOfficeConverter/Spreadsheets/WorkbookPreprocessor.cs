@@ -28,7 +28,7 @@ namespace MsOfficeConverter.Spreadsheets
 
 		static readonly string[] FileHeaderCodes = new[] { FileNameLowerCode, PathLowerCode };
 
-		public static void ProcessWorkbook(Excel.Workbook workbook, bool processHeaderFooter, MsOfficeConverter.Logging.Logger logger)
+		public static void ProcessWorkbook(ref Excel.Workbook workbook, bool processHeaderFooter, MsOfficeConverter.Logging.Logger logger)
 		{
 			try
 			{
